@@ -1,0 +1,421 @@
+using System.Runtime.InteropServices;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
+using UglyToad.PdfPig;
+using ZalsaRia.Core;
+using Wordprocessing = DocumentFormat.OpenXml.Wordprocessing;
+
+namespace ZalsaRia.Conversion;
+
+public sealed partial class PdfConversionService
+{
+    /// <summary>
+    /// Builds a fixed-layout Word table from a detected PDF table. Widths and heights are in
+    /// points, while table X, Y and Width are fractions of the page size. Cell margins are zero so
+    /// text positions match the PDF.
+    /// </summary>
+    private static Wordprocessing.Table CreateWordTable(ConversionTable table, ConversionPage page)
+    {
+        var borderValue = table.HasBorders ? BorderValues.Single : BorderValues.Nil;
+        var tableBorders = new TableBorders(
+            new TopBorder { Val = borderValue, Size = 4, Color = "000000" },
+            new LeftBorder { Val = borderValue, Size = 4, Color = "000000" },
+            new BottomBorder { Val = borderValue, Size = 4, Color = "000000" },
+            new RightBorder { Val = borderValue, Size = 4, Color = "000000" },
+            new InsideHorizontalBorder { Val = borderValue, Size = 4, Color = "000000" },
+            new InsideVerticalBorder { Val = borderValue, Size = 4, Color = "000000" });
+
+        var tableProperties = new TableProperties(
+            new TableWidth { Type = TableWidthUnitValues.Dxa, Width = PointsToTwips(table.Width * page.Width).ToString() },
+            tableBorders,
+            new TableLayout { Type = TableLayoutValues.Fixed },
+            new TableCellMarginDefault(
+                new TopMargin { Type = TableWidthUnitValues.Dxa, Width = "0" },
+                new TableCellLeftMargin { Type = TableWidthValues.Dxa, Width = 0 },
+                new BottomMargin { Type = TableWidthUnitValues.Dxa, Width = "0" },
+                new TableCellRightMargin { Type = TableWidthValues.Dxa, Width = 0 }));
+
+        var tableGrid = new TableGrid(
+            table.ColumnWidths.Select(width => new GridColumn()));
+        var wordTable = new Wordprocessing.Table(tableProperties, tableGrid);
+        // Prefix sums of the column widths, one longer than the column count, so columnStarts[c]
+        // is the left edge of column c and the last entry is the total width. Widths 120, 80 and
+        // 100 give 0, 120, 200, 300.
+        var columnStarts = new double[table.ColumnWidths.Count + 1];
+        for (var columnIndex = 0; columnIndex < table.ColumnWidths.Count; columnIndex++)
+        {
+            columnStarts[columnIndex + 1] = columnStarts[columnIndex] + table.ColumnWidths[columnIndex];
+        }
+
+        for (var rowIndex = 0; rowIndex < table.RowHeights.Count; rowIndex++)
+        {
+            var row = new Wordprocessing.TableRow(
+                new TableRowProperties(
+                    new TableRowHeight
+                    {
+                        Val = (uint)Math.Max(1, PointsToTwips(table.RowHeights[rowIndex])),
+                        HeightType = table.UseExactRowHeights ? HeightRuleValues.Exact : HeightRuleValues.AtLeast
+                    }));
+
+            // Cells are written in column order. A cell with no entry for a column adds nothing,
+            // so the row relies on GridSpan and VerticalMerge to fill the grid.
+            foreach (var cell in table.Cells.Where(cell => cell.Row == rowIndex).OrderBy(cell => cell.Column))
+            {
+                // A spanning cell's width is the sum of the columns it covers. If Column +
+                // ColumnSpan runs past the last column, Skip and Take just stop short and the
+                // width shrinks instead of throwing.
+                var columnWidth = table.ColumnWidths.Skip(cell.Column).Take(cell.ColumnSpan).Sum();
+                var cellProperties = new TableCellProperties(
+                    new TableCellWidth { Type = TableWidthUnitValues.Dxa, Width = PointsToTwips(columnWidth).ToString() });
+
+                if (cell.ColumnSpan > 1)
+                {
+                    cellProperties.Append(new GridSpan { Val = cell.ColumnSpan });
+                }
+
+                if (cell.VerticalMerge == VerticalMergeKind.Restart)
+                {
+                    cellProperties.Append(new VerticalMerge { Val = MergedCellValues.Restart });
+                }
+                else if (cell.VerticalMerge == VerticalMergeKind.Continue)
+                {
+                    cellProperties.Append(new VerticalMerge { Val = MergedCellValues.Continue });
+                }
+
+                cellProperties.Append(new TableCellVerticalAlignment
+                {
+                    Val = table.UseExactRowHeights && table.HasBorders || cell.VerticalMerge != VerticalMergeKind.None
+                        ? TableVerticalAlignmentValues.Center
+                        : TableVerticalAlignmentValues.Top
+                });
+
+                var tableCell = new Wordprocessing.TableCell(cellProperties);
+                // Cell position in points: table origin is a page fraction scaled by page size,
+                // plus the running column offset. With X = 0.1 on a 600-point page and
+                // columnStarts = 0, 120, the second column starts at 60 + 120 = 180.
+                var cellLeft = table.X * page.Width + columnStarts[cell.Column];
+                // Top edge is the table origin plus the heights of all earlier rows, so rows are
+                // taken to stack with no gap.
+                var cellTop = table.Y * page.Height + table.RowHeights.Take(rowIndex).Sum();
+                // A dot leader is drawn only in the first column of a borderless table whose rows
+                // can grow, and only when some cell in the same row has no text.
+                var addLeader = !table.HasBorders
+                    && !table.UseExactRowHeights
+                    && cell.Column == 0
+                    && table.Cells.Any(candidate => candidate.Row == cell.Row && candidate.Text.Count == 0);
+                var centerContent = table.UseExactRowHeights && table.HasBorders && !table.PreserveHorizontalTextPosition;
+                var preserveVerticalPosition = table.UseExactRowHeights && !table.HasBorders;
+                foreach (var paragraph in CreateTableCellParagraphs(cell.Text, cellLeft, columnWidth, page, addLeader, centerContent, cellTop, preserveVerticalPosition))
+                {
+                    tableCell.Append(paragraph);
+                }
+
+                // Every cell gets at least one paragraph, even an empty one or one whose text
+                // gives no paragraphs.
+                if (!tableCell.Elements<Wordprocessing.Paragraph>().Any())
+                {
+                    tableCell.Append(new Wordprocessing.Paragraph());
+                }
+
+                row.Append(tableCell);
+            }
+
+            wordTable.Append(row);
+        }
+
+        return wordTable;
+    }
+
+    private static IEnumerable<Wordprocessing.Paragraph> CreateTableCellParagraphs(
+        IReadOnlyList<ConversionText> words,
+        double cellLeft,
+        double cellWidth,
+        ConversionPage page,
+        bool addLeader,
+        bool centerContent,
+        double cellTop,
+        bool preserveVerticalPosition)
+    {
+        // A cell with no words yields no paragraphs. The caller then adds an empty one.
+        if (words.Count == 0)
+        {
+            yield break;
+        }
+
+        // Words are grouped into lines by their top edge rounded to whole points. Words whose tops
+        // differ by less than about half a point share a paragraph, and lines come out top to
+        // bottom.
+        var rows = words
+            .GroupBy(word => Math.Round(word.YMin * page.Height))
+            .OrderBy(group => group.Key);
+
+        var isFirstRow = true;
+        foreach (var row in rows)
+        {
+            var paragraph = new Wordprocessing.Paragraph();
+            var paragraphProperties = new ParagraphProperties
+            {
+                SpacingBetweenLines = new SpacingBetweenLines
+                {
+                    After = "0",
+                    Line = preserveVerticalPosition
+                        ? $"{PointsToTwips(row.Max(word => word.YMax - word.YMin))}"
+                        : "240",
+                    LineRule = preserveVerticalPosition ? LineSpacingRuleValues.Exact : LineSpacingRuleValues.Auto
+                }
+            };
+            if (centerContent)
+            {
+                paragraphProperties.Justification = new Justification
+                {
+                    Val = JustificationValues.Center
+                };
+            }
+
+            paragraph.ParagraphProperties = paragraphProperties;
+            // previousRight holds the right edge, in points from the cell's left edge, of the last
+            // text placed. Later tab stops are kept at or past it so text never moves left.
+            var previousRight = 0.0;
+            if (preserveVerticalPosition)
+            {
+                var firstWordInRow = row.OrderBy(word => word.XMin).First();
+                // Each assignment to Tabs replaces the whole collection, so the paragraph keeps
+                // only the tab stop set last.
+                paragraphProperties.Tabs = new Tabs(new TabStop
+                {
+                    Val = TabStopValues.Left,
+                    Position = Math.Max(0, Math.Min(PointsToTwips(cellWidth), PointsToTwips(firstWordInRow.XMin * page.Width))),
+                    Leader = TabStopLeaderCharValues.None
+                });
+                paragraph.Append(
+                    new SimpleField
+                    {
+                        Instruction = $" PAGEREF HAlign_{paragraphBookmarkSuffix(cellLeft, cellTop, firstWordInRow)} \\p "
+                    },
+                    new Wordprocessing.Run(
+                        new TabChar(),
+                        CreateRunProperties(
+                            firstWordInRow.FontSize,
+                            firstWordInRow.IsBold,
+                            firstWordInRow.IsItalic,
+                            firstWordInRow.IsSmallCaps,
+                            firstWordInRow.IsSuperscript,
+                            firstWordInRow.IsSubscript)));
+                previousRight = row.Min(word => word.XMin);
+                foreach (var wordBeforeExactText in row
+                    .Where(word => word.XMin * page.Width - cellLeft < 0)
+                    .OrderByDescending(word => word.XMin * page.Width - cellLeft))
+                {
+                    var wordBeforeExactTextStart = wordBeforeExactText.XMin * page.Width - cellLeft;
+                    var safeCellPosition = Math.Max(0, Math.Min(PointsToTwips(cellWidth), PointsToTwips(wordBeforeExactTextStart)));
+                    paragraphProperties.Tabs = new Tabs(new TabStop
+                    {
+                        Val = TabStopValues.Left,
+                        Position = safeCellPosition,
+                        Leader = TabStopLeaderCharValues.None
+                    });
+                    // Inserted at index 1, just after the first field. Words are visited from
+                    // nearest to farthest left of the cell, so each new insertion ends up ahead of
+                    // the ones before it.
+                    paragraph.InsertAt(
+                        new Wordprocessing.Run(
+                            new TabChar(),
+                            CreateRunProperties(
+                                wordBeforeExactText.FontSize,
+                                wordBeforeExactText.IsBold,
+                                wordBeforeExactText.IsItalic,
+                                wordBeforeExactText.IsSmallCaps,
+                                wordBeforeExactText.IsSuperscript,
+                                wordBeforeExactText.IsSubscript)),
+                        1);
+                    paragraph.InsertAt(new SimpleField
+                    {
+                        Instruction = $" PAGEREF HAlign_{paragraphBookmarkSuffix(cellLeft, cellTop, wordBeforeExactText)} \\p "
+                    }, 1);
+                }
+
+                foreach (var wordAfterExactText in row
+                    .Where(word => word.XMin > firstWordInRow.XMin)
+                    .OrderBy(word => word.XMin))
+                {
+                    var wordAfterExactTextStart = wordAfterExactText.XMin * page.Width - cellLeft;
+                    var exactTextWidth = DocumentWordWidthPoints(firstWordInRow, page);
+                    // The tab is placed no earlier than the width of the first word, so later
+                    // words cannot overlap it, and no later than the cell width.
+                    var safeWordPosition = Math.Max(
+                        PointsToTwips(exactTextWidth),
+                        Math.Min(PointsToTwips(cellWidth), PointsToTwips(wordAfterExactTextStart)));
+                    paragraph.Append(
+                        new Wordprocessing.Run(
+                            new TabChar(),
+                            CreateRunProperties(
+                                wordAfterExactText.FontSize,
+                                wordAfterExactText.IsBold,
+                                wordAfterExactText.IsItalic,
+                                wordAfterExactText.IsSmallCaps,
+                                wordAfterExactText.IsSuperscript,
+                                wordAfterExactText.IsSubscript)));
+                    paragraphProperties.Tabs = new Tabs(new TabStop
+                    {
+                        Val = TabStopValues.Left,
+                        Position = safeWordPosition,
+                        Leader = TabStopLeaderCharValues.None
+                    });
+                    paragraph.Append(new SimpleField
+                    {
+                        Instruction = $" PAGEREF HAlign_{paragraphBookmarkSuffix(cellLeft, cellTop, wordAfterExactText)} \\p "
+                    });
+                    previousRight = wordAfterExactText.XMax * page.Width - cellLeft;
+                }
+
+                var lastWord = row.OrderByDescending(word => word.XMax).First();
+                paragraph.Append(new Wordprocessing.Run(
+                    CreateRunProperties(
+                        lastWord.FontSize,
+                        lastWord.IsBold,
+                        lastWord.IsItalic,
+                        lastWord.IsSmallCaps,
+                        lastWord.IsSuperscript,
+                        lastWord.IsSubscript),
+                    new Text(PdfTextClean.Normalize(nbsp(row))) { Space = SpaceProcessingModeValues.Preserve }));
+                for (var wordIndex = 0; wordIndex < row.Count(); wordIndex++)
+                {
+                    var word = row.OrderBy(word => word.XMin).ElementAt(wordIndex);
+                    var wordLeft = word.XMin * page.Width - cellLeft;
+                    var wordWidth = DocumentWordWidthPoints(word, page);
+                    // Distance from the page bottom to the word's base, less the cell top and one
+                    // font size. A 700-point-tall page, YMin 0.5, cellTop 100 and size 10 gives
+                    // 700 - 350 - 100 - 10 = 240.
+                    var wordBottom = page.Height - word.YMin * page.Height - cellTop - word.FontSize;
+                    // The frame is twice the font size and never less than 2.
+                    var height = Math.Max(2, word.FontSize * 2);
+                    // The frame's vertical position is clamped at zero, so words that would sit
+                    // above the page edge land at the top.
+                    var verticalPosition = Math.Max(0, (int)Math.Round(wordBottom));
+                    // A frame is appended once per word, but the X and Y below are set on
+                    // FrameProperties, which holds a single value. Each pass therefore overwrites
+                    // the position with the current word's.
+                    paragraph.ParagraphProperties.AppendChild(new FrameProperties
+                    {
+                        Width = ((int)Math.Round(wordWidth)).ToString(),
+                        HorizontalPosition = HorizontalAnchorValues.Page,
+                        VerticalPosition = VerticalAnchorValues.Page,
+                        HeightType = HeightRuleValues.Exact,
+                        Height = (uint)Math.Round(height)
+                    });
+                    paragraph.ParagraphProperties.FrameProperties.X = ((int)Math.Round(wordLeft)).ToString();
+                    paragraph.ParagraphProperties.FrameProperties.Y = verticalPosition.ToString();
+                    paragraphProperties.SnapToGrid = new SnapToGrid { Val = false };
+                    foreach (var extraWord in row.Where(extraWord => extraWord != word))
+                    {
+                        var extraWordLeft = extraWord.XMin * page.Width - cellLeft;
+                        paragraph.Append(new Wordprocessing.Run(
+                            new TabChar(),
+                            CreateRunProperties(
+                                extraWord.FontSize,
+                                extraWord.IsBold,
+                                extraWord.IsItalic,
+                                extraWord.IsSmallCaps,
+                                extraWord.IsSuperscript,
+                                extraWord.IsSubscript)));
+                        paragraphProperties.Tabs = new Tabs(new TabStop
+                        {
+                            Val = TabStopValues.Left,
+                            Position = Math.Max(0, Math.Min(PointsToTwips(cellWidth), PointsToTwips(extraWordLeft))),
+                            Leader = TabStopLeaderCharValues.None
+                        });
+                    }
+                }
+
+                isFirstRow = false;
+                yield return paragraph;
+                // Lines in exact-position mode are complete here and skip the tab-and-field layout
+                // below.
+                continue;
+            }
+
+            foreach (var word in row.OrderBy(word => word.XMin))
+            {
+                var characterSpacing = 0.0;
+                // Extra character spacing is worked out only for text stretched or squeezed by
+                // more than 15 percent.
+                if (word.HorizontalScale < 85 || word.HorizontalScale > 115)
+                {
+                    // The word's page-fraction width is scaled by the cell width, spread over its
+                    // text elements, less half the font size. The count is clamped to 1 or more to
+                    // avoid dividing by zero.
+                    characterSpacing = ((word.XMax - word.XMin) * cellWidth / Math.Max(ConversionTextElements.Count(word.Text), 1)) - word.FontSize * 0.5;
+                }
+
+                var wordLeft = word.XMin * page.Width - cellLeft;
+                if (isFirstRow && addLeader && previousRight == 0 && wordLeft > 0)
+                {
+                    paragraphProperties.Tabs = new Tabs(new TabStop
+                    {
+                        Val = TabStopValues.Left,
+                        Position = 0,
+                        Leader = TabStopLeaderCharValues.Dot
+                    });
+                    paragraph.Append(new Wordprocessing.Run(
+                        new TabChar(),
+                        CreateRunProperties(word.FontSize, false, false, false, false, false)));
+                    // A tiny nonzero value marks the leader as already emitted, so the check below
+                    // sees previousRight != 0.
+                    previousRight = 0.1;
+                }
+
+                var fieldWordWidth = Math.Max(1, DocumentWordWidthPoints(word, page) + characterSpacing);
+                // Repeats the leader test. Since the block above has just moved previousRight off
+                // zero whenever this holds, it is true only when that block did not run.
+                var showLeader = isFirstRow && addLeader && previousRight == 0 && wordLeft > 0;
+                var forcedTabPosition = new Lazy<int>(() =>
+                {
+                    // The tab stop is the largest of three limits: the end of the previous text,
+                    // the width of this word (at least 1 point), and the word's offset in the cell
+                    // capped at the cell width.
+                    return Math.Max(
+                        PointsToTwips(previousRight),
+                        Math.Max(
+                            PointsToTwips(fieldWordWidth),
+                            Math.Min(
+                                PointsToTwips(cellWidth),
+                                PointsToTwips(word.XMin * page.Width - cellLeft))));
+                });
+
+                paragraphProperties.Tabs = new Tabs(new TabStop
+                {
+                    Val = TabStopValues.Left,
+                    Position = forcedTabPosition.Value,
+                    Leader = showLeader ? TabStopLeaderCharValues.Dot : TabStopLeaderCharValues.None
+                });
+                paragraph.Append(new Wordprocessing.Run(
+                    new TabChar(),
+                    CreateRunProperties(word.FontSize, false, false, false, false, false)));
+                // Field names are built from the cell position and the word id, so each word on
+                // the page gets its own PAGEREF target.
+                paragraph.Append(new SimpleField
+                {
+                    Instruction = $" PAGEREF HAlign_{cellLeft}_{cellTop}_{word.Id} \\p "
+                });
+                paragraph.Append(new Wordprocessing.Run(
+                    CreateRunProperties(
+                        word.FontSize,
+                        word.IsBold,
+                        word.IsItalic,
+                        word.IsSmallCaps,
+                        word.IsSuperscript,
+                        word.IsSubscript),
+                    new Text(PdfTextClean.Normalize(word.Text)) { Space = SpaceProcessingModeValues.Preserve }));
+
+                // Recorded relative to the cell, the same basis as wordLeft, so the next tab never
+                // falls before this word's end.
+                previousRight = word.XMax * page.Width - cellLeft;
+            }
+
+            isFirstRow = false;
+
+            yield return paragraph;
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace ZalsaRia.Core.Models;
+
+/// <summary>Nine-cell grid position for placing a watermark on a PDF page.</summary>
+public enum WatermarkPosition
+{
+    /// <summary>
+    /// Declaration order maps to row-major grid cells; reordering changes placement.
+    /// </summary>
+    TopLeft, TopCenter, TopRight,
+    CenterLeft, Center, CenterRight,
+    BottomLeft, BottomCenter, BottomRight,
+}
