@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using ZalsaRia.Core.Document;
 using ZalsaRia.Core.Models;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;

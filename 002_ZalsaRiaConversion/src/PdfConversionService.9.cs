@@ -2,7 +2,6 @@ using DocumentFormat.OpenXml;
 using A = DocumentFormat.OpenXml.Drawing;
 using DocumentFormat.OpenXml.Wordprocessing;
 using ZalsaRia.Core;
-using ZalsaRia.Core.Conversion;
 using ZalsaRia.Core.Models;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;

@@ -9,4 +9,6 @@ public enum WatermarkPosition
     TopLeft, TopCenter, TopRight,
     CenterLeft, Center, CenterRight,
     BottomLeft, BottomCenter, BottomRight,
+    /// <summary>Along the page diagonal, after the grid cells so they keep their values.</summary>
+    Diagonal,
 }
