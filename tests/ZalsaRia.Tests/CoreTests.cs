@@ -126,6 +126,138 @@ public sealed class CoreTests : IDisposable
     }
 
     [Fact]
+    public void Text_edit_is_drawn_once_and_read_back_after_saving_with_a_password()
+    {
+        var path = _files.Write("edit.pdf", TestFiles.Lines("Original words"));
+        var session = new PdfDocumentSession(new PdfFileService());
+        session.Open(path);
+        var edit = CreateEdit(session.Pages[0], "Original");
+
+        session.ApplyTextEdit(0, edit);
+        Assert.True(session.IsModified);
+        Assert.True(session.UndoTextEdit(out var undone));
+        Assert.Equal(0, undone);
+        Assert.False(session.IsModified);
+        Assert.Null(session.Pages[0].TextEdits);
+        Assert.True(session.RedoTextEdit(out _));
+        Assert.True(session.IsModified);
+        Assert.Same(edit, Assert.Single(session.Pages[0].TextEdits!));
+
+        session.SetPasswordSecurity("correct horse battery");
+        var saved = _files.PathOf("edited.pdf");
+        session.Save(saved);
+        var stored = Assert.Single(session.Pages[0].TextEdits!);
+        Assert.True(stored.IsCommitted);
+        Assert.Equal(edit.PngData, stored.PngData);
+        Assert.Equal(edit with { IsCommitted = true, PngData = stored.PngData }, stored);
+
+        var renderer = new PdfRenderService();
+        var rendered = renderer.Render(session.Pages[0], 1190);
+        var background = TestFiles.PixelAt(rendered, edit.EraseX + 0.004, edit.EraseY + edit.EraseHeight / 2);
+        Assert.Equal((255, 0, 0), background);
+        var picture = TestFiles.PixelAt(rendered, edit.X + edit.Width / 2, edit.Y + edit.Height / 2);
+        Assert.InRange(picture.Red, 100, 160);
+        Assert.InRange(picture.Blue, 100, 160);
+        using (var document = PdfDocument.Open(saved, new ParsingOptions { Password = "correct horse battery" }))
+            Assert.Equal("Original words", document.GetPage(1).Text);
+
+        var again = _files.PathOf("again.pdf");
+        session.Save(again);
+        Assert.Equal(rendered.Pixels, renderer.Render(session.Pages[0], 1190).Pixels);
+    }
+
+    [Fact]
+    public void Text_edits_keep_their_place_on_turned_pages()
+    {
+        var session = new PdfDocumentSession(new PdfFileService());
+        session.Open(_files.Write("turned.pdf", TestFiles.Lines("Original words")));
+        var edit = CreateEdit(session.Pages[0], "Original");
+        session.ApplyTextEdit(0, edit);
+        session.Rotate(0, clockwise: true);
+        session.Save(_files.PathOf("turned-saved.pdf"));
+
+        var rendered = new PdfRenderService().Render(session.Pages[0], 1190);
+        Assert.Equal((1684, 1190), (rendered.Width, rendered.Height));
+        var (centreX, centreY) = (edit.X + edit.Width / 2, edit.Y + edit.Height / 2);
+        Assert.Equal((255, 0, 0), TestFiles.PixelAt(rendered, 1 - (edit.EraseY + 0.004), edit.EraseX + edit.EraseWidth / 2));
+        Assert.InRange(TestFiles.PixelAt(rendered, 1 - centreY, centreX).Blue, 100, 160);
+
+
+        // On a page saved turned by one to three quarters, an edit made on the page as displayed
+        // lands on the same words once the page is turned back.
+        for (var turns = 1; turns <= 3; turns++)
+        {
+            session.Open(_files.Write($"plain{turns}.pdf", TestFiles.Lines("Original words")));
+            for (var turn = 0; turn < turns; turn++) session.Rotate(0, clockwise: true);
+            session.Save(_files.PathOf($"saved{turns}.pdf"));
+            var turned = edit with { BackgroundRed = 0, BackgroundGreen = 255 };
+            for (var turn = 0; turn < turns; turn++)
+                turned = turned with
+                {
+                    X = 1 - turned.Y - turned.Height, Y = turned.X, Width = turned.Height, Height = turned.Width,
+                    EraseX = 1 - turned.EraseY - turned.EraseHeight, EraseY = turned.EraseX,
+                    EraseWidth = turned.EraseHeight, EraseHeight = turned.EraseWidth
+                };
+            session.ApplyTextEdit(0, turned);
+            for (var turn = 0; turn < turns; turn++) session.Rotate(0, clockwise: false);
+            session.Save(_files.PathOf($"back{turns}.pdf"));
+            rendered = new PdfRenderService().Render(session.Pages[0], 1190);
+            Assert.Equal((0, 255, 0), TestFiles.PixelAt(rendered, edit.EraseX + 0.004, edit.EraseY + edit.EraseHeight / 2));
+            Assert.InRange(TestFiles.PixelAt(rendered, centreX, centreY).Blue, 100, 160);
+        }
+    }
+
+    [Fact]
+    public void Watermarked_page_is_flattened_and_removing_watermarks_leaves_the_text()
+    {
+        var path = _files.Write("two.pdf", TestFiles.Lines("First page"), TestFiles.Lines("Second page"));
+        var session = new PdfDocumentSession(new PdfFileService());
+        session.Open(path);
+        var green = TestFiles.SolidPng(400, 200, 0, 160, 0);
+        session.ApplyWatermark([0], new TextWatermark("DRAFT", 0.3, 0, green, Position: WatermarkPosition.Center));
+        session.ApplyWatermark([1], new TextWatermark("COPY", 1, 0, null, "Arial", 96, WatermarkPosition.BottomRight));
+        Assert.True(session.RemoveWatermarks());
+        Assert.False(session.HasWatermark);
+        session.Save(_files.PathOf("removed.pdf"));
+        using (var document = PdfDocument.Open(session.FilePath!))
+            Assert.All(document.GetPages(), page => Assert.Empty(page.GetImages()));
+
+        session.ApplyWatermark([0, 0], new TextWatermark("DRAFT", 0.3, 0, green, Position: WatermarkPosition.Center));
+        session.ApplyWatermark([1], new TextWatermark("COPY", 1, 0, null, "Arial", 96, WatermarkPosition.BottomRight));
+        session.Save(_files.PathOf("watermarked.pdf"));
+        using (var document = PdfDocument.Open(session.FilePath!))
+        {
+            var flattened = document.GetPage(1);
+            Assert.Single(flattened.GetImages());
+            Assert.Empty(flattened.Letters);
+            Assert.Empty(flattened.Paths);
+            Assert.Single(document.GetPage(2).GetImages());
+        }
+        var renderer = new PdfRenderService();
+        var first = renderer.Render(session.Pages[0], 595);
+        Assert.Equal((0, 160, 0), TestFiles.PixelAt(first, 0.5, 0.5));
+        Assert.Equal((255, 255, 255), TestFiles.PixelAt(first, 0.5, 0.3));
+        var second = renderer.Render(session.Pages[1], 595);
+        Assert.Contains(Enumerable.Range(0, 100), step => TestFiles.PixelAt(second, 0.7 + step * 0.002, 5 / 6.0).Red < 100);
+        Assert.All(Enumerable.Range(0, 100), step => Assert.Equal(255, TestFiles.PixelAt(second, 0.2 + step * 0.002, 5 / 6.0).Red));
+    }
+
+    /// <summary>
+    /// An edit of the word, with a red background, a wider erase box and a half-transparent blue
+    /// picture, as the program builds it from a hit.
+    /// </summary>
+    private static PdfTextEdit CreateEdit(PageReference page, string word)
+    {
+        var search = new PdfTextSearchService();
+        var box = search.Search([page], word)[0].Highlights[0];
+        var hit = search.HitTest(page, box.X + box.Width / 2, box.Y + box.Height / 2)!;
+        return new PdfTextEdit(hit.Text, "Changed", hit.X, hit.Y, hit.Width, hit.Height, hit.PageWidth, hit.PageHeight,
+            hit.FontFamily, hit.FontSize, hit.FontSize, hit.Bold, hit.Italic, PdfTextAlignment.Left, 0, 0,
+            TestFiles.SolidPng(40, 10, 0, 0, 255, 128), 255, 0, 0, false,
+            hit.Width + 0.04, hit.Height + 0.02, hit.X - 0.02, hit.Y - 0.01);
+    }
+
+    [Fact]
     public void Page_ranges_parse_into_groups_and_refuse_pages_outside_the_document()
     {
         Assert.Equal([[0, 1, 2], [4]], PdfPageRangeParser.ParseGroups("1-3, 5", 5));
