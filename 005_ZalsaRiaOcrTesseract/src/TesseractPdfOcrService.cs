@@ -64,13 +64,15 @@ public sealed class TesseractPdfOcrService : IPdfOcrService
                         }
 
                         // Coordinates become fractions of the image size, so a box at x=300 with
-                        // width 150 on a 1500-pixel-wide page gives 0.2 and 0.1.
+                        // width 150 on a 1500-pixel-wide page gives 0.2 and 0.1. The engine's
+                        // confidence, from 0 to 100, becomes a fraction.
                         words.Add(new OcrWord(
                             text,
                             box.Value.X1 / (double)image.Width,
                             box.Value.Y1 / (double)image.Height,
                             box.Value.Width / (double)image.Width,
-                            box.Value.Height / (double)image.Height));
+                            box.Value.Height / (double)image.Height,
+                            word.Confidence / 100.0));
                     }
                 }
             }
