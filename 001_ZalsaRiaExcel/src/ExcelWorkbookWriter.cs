@@ -87,6 +87,9 @@ internal static class ExcelWorkbookWriter
             // GetStyle.
             _fontIds["Arial|10|False|False|000000"] = 0;
             _borderIds[0] = 0;
+            // Format 0 is the default that blank cells take, with the default font, fill and
+            // border.
+            _formats.Append(new CellFormat { FontId = 0, FillId = 0, BorderId = 0 });
         }
 
         public uint GetStyle(ExcelText source, int borderMask, string? fill, bool wrap, bool centered)

@@ -14,4 +14,10 @@ public enum ExcelWorksheetMode
     /// Each extracted page is placed on its own Excel worksheet.
     /// </summary>
     OneWorksheetPerPage,
+
+    /// <summary>
+    /// Other names of <see cref="SingleWorksheet"/> that the workbook writers use.
+    /// </summary>
+    Combined = SingleWorksheet,
+    OneWorksheetPerDocument = SingleWorksheet,
 }
