@@ -100,7 +100,7 @@ public sealed partial class PdfConversionService
                         visibleWords,
                         page.Width,
                         page.Height,
-                        requireBorder: false);
+                        normalizeOcrText: false);
                 }
 
                 // OCR runs only when the text layer yields no words after edits are applied. A
@@ -117,11 +117,11 @@ public sealed partial class PdfConversionService
                         [],
                         page.Width,
                         page.Height,
-                        requireBorder: true);
+                        normalizeOcrText: true);
                     var combinedOcrResults = ocrResults;
                     if (rasterTables.Count > 0)
                     {
-                        var clearedRender = RemoveRasterTableLines(rendered, rasterTables, thickness: 5);
+                        var clearedRender = RemoveRasterTableLines(rendered, rasterTables, halfThickness: 5);
                         var secondaryResults = _ocr.RecognizeAsync(PngEncoder.Encode(clearedRender))
                             .GetAwaiter().GetResult();
                         // ocrWords collects both passes unmerged. It feeds text erasure and
@@ -150,7 +150,7 @@ public sealed partial class PdfConversionService
                         ocrVisibleWords,
                         page.Width,
                         page.Height,
-                        requireBorder: true);
+                        normalizeOcrText: true);
                     // OCR output replaces the empty text layer only when it looks substantial: a
                     // table, at least 12 words, or any word for PowerPoint. Otherwise the page
                     // keeps no text and usedOcr stays false.
@@ -244,7 +244,7 @@ public sealed partial class PdfConversionService
                 if (usedOcr)
                 {
                     var graphicRender = detectedTables.Count > 0
-                        ? RemoveRasterTableLines(rendered, detectedTables, thickness: 6)
+                        ? RemoveRasterTableLines(rendered, detectedTables, halfThickness: 6)
                         : rendered;
                     var textErasedRender = EraseRasterText(rendered, ocrWords, padding: 10);
                     foreach (var rasterImage in DetectRasterImages(graphicRender, textErasedRender))
@@ -291,11 +291,11 @@ public sealed partial class PdfConversionService
                 // absolute-position tables, since the writer rebuilds those grids. The wider
                 // thickness of 6 is used for the Word case.
                 var backgroundRender = (usedOcr || knockGraphicColorsFromBackground) && tables.Count > 0
-                    ? RemoveRasterTableLines(rendered, tables, thickness: knockGraphicColorsFromBackground ? 6 : 4)
+                    ? RemoveRasterTableLines(rendered, tables, halfThickness: knockGraphicColorsFromBackground ? 6 : 4)
                     : rendered;
                 var graphicRegions = CreateGraphicRegions(
                         page.Paths, page.Width, page.Height,
-                        percentageOnly: target is ConversionTarget.Word or ConversionTarget.PowerPoint)
+                        preserveNestedObjects: target is ConversionTarget.Word or ConversionTarget.PowerPoint)
                     .Where(region => !tables.Any(table => RectanglesOverlap(
                         region.X, region.Y, region.Width, region.Height, table.X, table.Y, table.Width, table.Height)))
                     .Where(region => !sourceImages
@@ -374,8 +374,8 @@ public sealed partial class PdfConversionService
                     graphicRegions,
                     preservedGraphicRegions,
                     target == ConversionTarget.PowerPoint ? tables : [],
-                    padding: 24,
-                    requireBorder: target != ConversionTarget.PowerPoint);
+                    textErasePadding: 24,
+                    combineNearbyTextRegions: target != ConversionTarget.PowerPoint);
 
                 conversionPages.Add(new ConversionPage(
                     page.Width,

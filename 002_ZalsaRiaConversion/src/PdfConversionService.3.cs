@@ -160,7 +160,7 @@ public sealed partial class PdfConversionService
                 {
                     After = "0",
                     Line = preserveVerticalPosition
-                        ? $"{PointsToTwips(row.Max(word => word.YMax - word.YMin))}"
+                        ? $"{PointsToTwips(row.Max(word => word.YMax - word.YMin) * page.Height)}"
                         : "240",
                     LineRule = preserveVerticalPosition ? LineSpacingRuleValues.Exact : LineSpacingRuleValues.Auto
                 }
@@ -194,14 +194,14 @@ public sealed partial class PdfConversionService
                         Instruction = $" PAGEREF HAlign_{paragraphBookmarkSuffix(cellLeft, cellTop, firstWordInRow)} \\p "
                     },
                     new Wordprocessing.Run(
-                        new TabChar(),
                         CreateRunProperties(
                             firstWordInRow.FontSize,
                             firstWordInRow.IsBold,
                             firstWordInRow.IsItalic,
                             firstWordInRow.IsSmallCaps,
                             firstWordInRow.IsSuperscript,
-                            firstWordInRow.IsSubscript)));
+                            firstWordInRow.IsSubscript),
+                        new TabChar()));
                 previousRight = row.Min(word => word.XMin);
                 foreach (var wordBeforeExactText in row
                     .Where(word => word.XMin * page.Width - cellLeft < 0)
@@ -220,14 +220,14 @@ public sealed partial class PdfConversionService
                     // the ones before it.
                     paragraph.InsertAt(
                         new Wordprocessing.Run(
-                            new TabChar(),
                             CreateRunProperties(
                                 wordBeforeExactText.FontSize,
                                 wordBeforeExactText.IsBold,
                                 wordBeforeExactText.IsItalic,
                                 wordBeforeExactText.IsSmallCaps,
                                 wordBeforeExactText.IsSuperscript,
-                                wordBeforeExactText.IsSubscript)),
+                                wordBeforeExactText.IsSubscript),
+                            new TabChar()),
                         1);
                     paragraph.InsertAt(new SimpleField
                     {
@@ -248,14 +248,14 @@ public sealed partial class PdfConversionService
                         Math.Min(PointsToTwips(cellWidth), PointsToTwips(wordAfterExactTextStart)));
                     paragraph.Append(
                         new Wordprocessing.Run(
-                            new TabChar(),
                             CreateRunProperties(
                                 wordAfterExactText.FontSize,
                                 wordAfterExactText.IsBold,
                                 wordAfterExactText.IsItalic,
                                 wordAfterExactText.IsSmallCaps,
                                 wordAfterExactText.IsSuperscript,
-                                wordAfterExactText.IsSubscript)));
+                                wordAfterExactText.IsSubscript),
+                            new TabChar()));
                     paragraphProperties.Tabs = new Tabs(new TabStop
                     {
                         Val = TabStopValues.Left,
@@ -293,17 +293,16 @@ public sealed partial class PdfConversionService
                     // The frame's vertical position is clamped at zero, so words that would sit
                     // above the page edge land at the top.
                     var verticalPosition = Math.Max(0, (int)Math.Round(wordBottom));
-                    // A frame is appended once per word, but the X and Y below are set on
-                    // FrameProperties, which holds a single value. Each pass therefore overwrites
-                    // the position with the current word's.
-                    paragraph.ParagraphProperties.AppendChild(new FrameProperties
+                    // A paragraph holds a single frame, so each pass replaces it and the
+                    // paragraph keeps the last word's frame and position.
+                    paragraph.ParagraphProperties.FrameProperties = new FrameProperties
                     {
                         Width = ((int)Math.Round(wordWidth)).ToString(),
                         HorizontalPosition = HorizontalAnchorValues.Page,
                         VerticalPosition = VerticalAnchorValues.Page,
                         HeightType = HeightRuleValues.Exact,
                         Height = (uint)Math.Round(height)
-                    });
+                    };
                     paragraph.ParagraphProperties.FrameProperties.X = ((int)Math.Round(wordLeft)).ToString();
                     paragraph.ParagraphProperties.FrameProperties.Y = verticalPosition.ToString();
                     paragraphProperties.SnapToGrid = new SnapToGrid { Val = false };
@@ -311,14 +310,14 @@ public sealed partial class PdfConversionService
                     {
                         var extraWordLeft = extraWord.XMin * page.Width - cellLeft;
                         paragraph.Append(new Wordprocessing.Run(
-                            new TabChar(),
                             CreateRunProperties(
                                 extraWord.FontSize,
                                 extraWord.IsBold,
                                 extraWord.IsItalic,
                                 extraWord.IsSmallCaps,
                                 extraWord.IsSuperscript,
-                                extraWord.IsSubscript)));
+                                extraWord.IsSubscript),
+                            new TabChar()));
                         paragraphProperties.Tabs = new Tabs(new TabStop
                         {
                             Val = TabStopValues.Left,
@@ -358,8 +357,8 @@ public sealed partial class PdfConversionService
                         Leader = TabStopLeaderCharValues.Dot
                     });
                     paragraph.Append(new Wordprocessing.Run(
-                        new TabChar(),
-                        CreateRunProperties(word.FontSize, false, false, false, false, false)));
+                        CreateRunProperties(word.FontSize, false, false, false, false, false),
+                        new TabChar()));
                     // A tiny nonzero value marks the leader as already emitted, so the check below
                     // sees previousRight != 0.
                     previousRight = 0.1;
@@ -390,8 +389,8 @@ public sealed partial class PdfConversionService
                     Leader = showLeader ? TabStopLeaderCharValues.Dot : TabStopLeaderCharValues.None
                 });
                 paragraph.Append(new Wordprocessing.Run(
-                    new TabChar(),
-                    CreateRunProperties(word.FontSize, false, false, false, false, false)));
+                    CreateRunProperties(word.FontSize, false, false, false, false, false),
+                    new TabChar()));
                 // Field names are built from the cell position and the word id, so each word on
                 // the page gets its own PAGEREF target.
                 paragraph.Append(new SimpleField
@@ -418,4 +417,40 @@ public sealed partial class PdfConversionService
             yield return paragraph;
         }
     }
+
+    /// <summary>
+    /// Run formatting: the size in half-points, at least 2, and the style.
+    /// </summary>
+    private static RunProperties CreateRunProperties(
+        double fontSize,
+        bool bold,
+        bool italic,
+        bool smallCaps,
+        bool superscript,
+        bool subscript) => new()
+    {
+        Bold = bold ? new Bold() : null,
+        Italic = italic ? new Italic() : null,
+        SmallCaps = smallCaps ? new SmallCaps() : null,
+        FontSize = new FontSize { Val = Math.Max(2, (int)Math.Round(fontSize * 2)).ToString() },
+        VerticalTextAlignment = superscript || subscript
+            ? new VerticalTextAlignment { Val = superscript ? VerticalPositionValues.Superscript : VerticalPositionValues.Subscript }
+            : null
+    };
+
+    /// <summary>
+    /// The word's width on the page, in points.
+    /// </summary>
+    private static double DocumentWordWidthPoints(ConversionText word, ConversionPage page) => (word.XMax - word.XMin) * page.Width;
+
+    /// <summary>
+    /// The cell position and word id that name a word's PAGEREF target, as the flowing layout
+    /// names them.
+    /// </summary>
+    private static string paragraphBookmarkSuffix(double cellLeft, double cellTop, ConversionText word) => $"{cellLeft}_{cellTop}_{word.Id}";
+
+    /// <summary>
+    /// The row's words from left to right, joined by non-breaking spaces so the line does not wrap.
+    /// </summary>
+    private static string nbsp(IEnumerable<ConversionText> words) => string.Join('\u00A0', words.OrderBy(word => word.XMin).Select(word => word.Text));
 }

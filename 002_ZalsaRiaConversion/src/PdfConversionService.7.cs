@@ -49,8 +49,8 @@ public sealed partial class PdfConversionService
                 // misses the centre is not counted for the cell.
                 var existing = primary.Where(word => word.Confidence >= 0.35 && left + width / 2 >= word.X && left + width / 2 <= word.X + word.Width && top + height / 2 >= word.Y && top + height / 2 <= word.Y + word.Height).ToArray();
                 var candidate = secondary.Where(word => left + width / 2 >= word.X && left + width / 2 <= word.X + word.Width && top + height / 2 >= word.Y && top + height / 2 <= word.Y + word.Height).ToArray();
-                var existingScore = OcrTextScore(existing);
-                var candidateScore = OcrTextScore(candidate);
+                var existingScore = ComputeRecognizedWordCharacterCount(existing);
+                var candidateScore = ComputeRecognizedWordCharacterCount(candidate);
                 // The secondary pass replaces the primary only when it clearly wins. It must score
                 // at least 3 higher and at least 18% higher. For example, an existing score of 20
                 // needs 23.6. An empty primary result always yields to the secondary.
@@ -70,6 +70,18 @@ public sealed partial class PdfConversionService
             }
         }
         return merged;
+    }
+
+    /// <summary>
+    /// The same word once case and everything but letters and digits are set aside; text without
+    /// letters or digits must match as it stands.
+    /// </summary>
+    private static bool OcrTextMatches(string first, string second)
+    {
+        var firstLetters = string.Concat(first.Where(char.IsLetterOrDigit));
+        return firstLetters.Length > 0
+            ? firstLetters.Equals(string.Concat(second.Where(char.IsLetterOrDigit)), StringComparison.OrdinalIgnoreCase)
+            : first.Trim() == second.Trim();
     }
 
     private static string NormalizeOcrToken(string text)
@@ -311,9 +323,9 @@ public sealed partial class PdfConversionService
                 [(numberLeft - left - .055) * page.Width, .055 * page.Width],
                 heights,
                 cells,
-                HasBorder: false,
-                BulletedFirstColumn: false,
-                HasHeaderRow: false)
+                HasBorders: false,
+                UseExactRowHeights: false,
+                PreserveHorizontalTextPosition: false)
         ];
     }
 
@@ -323,7 +335,7 @@ public sealed partial class PdfConversionService
         var paths = page.Paths.Where(path => !path.IsClipping && path.IsStroked).Select(path => path.GetBoundingRectangle()).Where(value => value.HasValue).Select(value => value!.Value).ToArray();
         // Thin tall boxes are vertical rules. Segments at the same x are grouped, and a group is
         // kept only if its total length reaches 12% of the page height.
-        var verticalLines = GroupLineSegments(paths.Where(value => value.Width <= 1.5 && value.Height >= 10).Select(value => (value.Left, value.Height)))
+        var verticalLines = GetTextColumns(paths.Where(value => value.Width <= 1.5 && value.Height >= 10).Select(value => (value.Left, value.Height)))
             .Where(group => group.Item2 >= page.Height * .12).Select(group => group.Item1).Order().ToArray();
         // A grid needs three vertical rules spanning at least a quarter of the page width.
         if (verticalLines.Length < 3 || verticalLines[^1] - verticalLines[0] < page.Width * .25)
@@ -334,7 +346,7 @@ public sealed partial class PdfConversionService
         var tableRight = verticalLines[^1];
         // Horizontal rules are measured only over the part inside the table edges. A group must
         // cover 65% of the table width.
-        var horizontalLines = GroupLineSegments(paths.Where(value => value.Height <= 1.5 && value.Width >= 20 && value.Right >= tableLeft - 2 && value.Left <= tableRight + 2)
+        var horizontalLines = GetTextColumns(paths.Where(value => value.Height <= 1.5 && value.Width >= 20 && value.Right >= tableLeft - 2 && value.Left <= tableRight + 2)
                 .Select(value => (value.Bottom, Math.Min(value.Right, tableRight) - Math.Max(value.Left, tableLeft))))
             .Where(group => group.Item2 >= (tableRight - tableLeft) * .65)
             .Select(group => group.Item1).OrderDescending().ToArray();

@@ -87,6 +87,24 @@ public sealed partial class PdfConversionService
 
             var cells = new List<ConversionTableCell>();
             var rowHeights = new List<double>();
+
+            // True when a horizontal rule of this grid runs at the coordinate from left to right,
+            // within 2 pixels.
+            bool IsClosedHorizontal(double coordinate, double segmentLeft, double segmentRight) =>
+                component.Horizontal.Any(segment =>
+                    Math.Abs(segment.Coordinate - coordinate) <= 2 &&
+                    Math.Max(segment.Start, segmentLeft) <= segmentLeft + 2 &&
+                    Math.Min(segment.End, segmentRight) >= segmentRight - 2);
+
+            // The column whose single-column header cell reads the name, once spaces and marks are
+            // set aside and case is ignored; -1 when none does.
+            int ColumnMatching(string name) => cells
+                .Where(cell => cell.Row == 0 && cell.ColumnSpan == 1 &&
+                    string.Concat(cell.Text.SelectMany(word => word.Text).Where(char.IsLetterOrDigit))
+                        .Equals(name, StringComparison.OrdinalIgnoreCase))
+                .Select(cell => cell.Column)
+                .DefaultIfEmpty(-1)
+                .First();
             for (var rowIndex = 0; rowIndex < horizontal.Length - 1; rowIndex++)
             {
                 var rowTop = horizontal[rowIndex];
@@ -310,6 +328,36 @@ public sealed partial class PdfConversionService
         // groups were found in.
         return result.OrderBy(table => table.Y).ThenBy(table => table.X).ToArray();
 
+        int Find(int value)
+        {
+            while (parent[value] != value)
+            {
+                parent[value] = parent[parent[value]];
+                value = parent[value];
+            }
+
+            return value;
+        }
+
+        void Union(int first, int second)
+        {
+            var firstRoot = Find(first);
+            var secondRoot = Find(second);
+            if (firstRoot != secondRoot)
+                parent[secondRoot] = firstRoot;
+        }
+
+        void AddToComponent(int root, RasterSegment segment, bool horizontal)
+        {
+            if (!components.TryGetValue(root, out var component))
+            {
+                component = ([], []);
+                components[root] = component;
+            }
+
+            (horizontal ? component.Horizontal : component.Vertical).Add(segment);
+        }
+
         ConversionText[] FitRasterCellText(ConversionText[] cellWords, double rowHeight, double fullPageHeight)
         {
             if (cellWords.Length == 0) return cellWords;
@@ -436,6 +484,27 @@ public sealed partial class PdfConversionService
             group.Add(coordinate);
         }
         return groups.Select(group => group.Average()).ToArray();
+    }
+
+    /// <summary>
+    /// True when a dark rule crosses the word's box: some pixel row inside it is dark across at
+    /// least 90% of the word's width. Such words get a white background so the rule does not strike
+    /// through them.
+    /// </summary>
+    private static bool NeedsRuleKnockout(RenderedPage rendered, ConversionText word)
+    {
+        var left = Math.Clamp((int)Math.Floor(word.X * rendered.Width), 0, rendered.Width - 1);
+        var right = Math.Clamp((int)Math.Ceiling((word.X + word.Width) * rendered.Width), left + 1, rendered.Width);
+        var top = Math.Clamp((int)Math.Floor(word.Y * rendered.Height), 0, rendered.Height - 1);
+        var bottom = Math.Clamp((int)Math.Ceiling((word.Y + word.Height) * rendered.Height), top + 1, rendered.Height);
+        for (var y = top; y < bottom; y++)
+        {
+            var dark = 0;
+            for (var x = left; x < right; x++)
+                if (IsDark(rendered, x, y)) dark++;
+            if (dark >= (right - left) * 0.9) return true;
+        }
+        return false;
     }
 
     private static bool IsDark(RenderedPage page, int x, int y)

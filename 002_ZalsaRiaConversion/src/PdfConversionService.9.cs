@@ -576,4 +576,50 @@ public sealed partial class PdfConversionService
         var textCoverage = contentArea / (image.Width * image.Height);
         return horizontalCoverage >= .68 && verticalCoverage >= .42 && textCoverage >= .12;
     }
+
+    /// <summary>
+    /// A PDF word as conversion text, read the way text search and editing read it: its box,
+    /// font, size and colour.
+    /// </summary>
+    private static ConversionText CreateConversionText(Word word, double pageWidth, double pageHeight)
+    {
+        var hit = PdfTextSearchService.CreateTextHit(word, pageWidth, pageHeight);
+        return new ConversionText(hit.Text, hit.X, hit.Y, hit.Width, hit.Height, hit.FontFamily, hit.FontSize,
+            hit.Bold, hit.Italic, $"{hit.TextRed:X2}{hit.TextGreen:X2}{hit.TextBlue:X2}", false);
+    }
+
+    /// <summary>
+    /// Text that can flow into the document: it has visible characters and a box of some size.
+    /// </summary>
+    private static bool IsFlowingText(ConversionText text) =>
+        text.Width > 0 && text.Height > 0 && ConversionTextElements.Count(text.Text) > 0;
+
+    private static string NormalizeFontFamily(string fontName) => PdfTextSearchService.NormalizeFontFamily(fontName);
+
+    /// <summary>
+    /// Groups text into lines from top to bottom. A word joins the latest line whose mean vertical
+    /// centre lies within 55% of the word's height, or 0.004 of the page, of its own; each line
+    /// holds its words from left to right and spans their boxes.
+    /// </summary>
+    private static IReadOnlyList<ConversionLine> CreateConversionLines(IEnumerable<ConversionText> words)
+    {
+        var lines = new List<List<ConversionText>>();
+        foreach (var word in words.OrderBy(word => word.Y + word.Height / 2).ThenBy(word => word.X))
+        {
+            var center = word.Y + word.Height / 2;
+            var line = lines.LastOrDefault(candidate =>
+                Math.Abs(candidate.Average(item => item.Y + item.Height / 2) - center) <= Math.Max(0.004, word.Height * 0.55));
+            if (line is null)
+            {
+                line = [];
+                lines.Add(line);
+            }
+            line.Add(word);
+        }
+        return lines.Select(line =>
+        {
+            var top = line.Min(word => word.Y);
+            return new ConversionLine(top, line.Max(word => word.Y + word.Height) - top, line.OrderBy(word => word.X).ToArray());
+        }).ToArray();
+    }
 }

@@ -5,6 +5,9 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Vml;
 using DocumentFormat.OpenXml.Wordprocessing;
 using ZalsaRia.Core;
+using A = DocumentFormat.OpenXml.Drawing;
+using DW = DocumentFormat.OpenXml.Drawing.Wordprocessing;
+using Pic = DocumentFormat.OpenXml.Drawing.Pictures;
 namespace ZalsaRia.Conversion;
 public sealed partial class PdfConversionService
 {
@@ -165,4 +168,64 @@ public sealed partial class PdfConversionService
         };
         return new Run(new Picture(shape));
     }
+
+    /// <summary>
+    /// The page background, the size of the page at its top left, behind the text.
+    /// </summary>
+    private static Drawing CreateWordBackground(string relationshipId, uint id, long widthEmu, long heightEmu) =>
+        CreateWordPicture(relationshipId, id, $"PDF page background {id}", 0, 0, widthEmu, heightEmu);
+
+    /// <summary>
+    /// An image of the page at its place on the page, above the background and behind the text.
+    /// </summary>
+    private static Drawing CreateWordImage(string relationshipId, uint id, ConversionImage image, ConversionPage page) =>
+        CreateWordPicture(relationshipId, id, $"PDF image {id}",
+            PointsToEmu(image.X * page.Width),
+            PointsToEmu(image.Y * page.Height),
+            Math.Max(1, PointsToEmu(image.Width * page.Width)),
+            Math.Max(1, PointsToEmu(image.Height * page.Height)));
+
+    /// <summary>
+    /// A picture anchored to the page at an offset in EMU, not wrapped by text. The id also orders
+    /// the pictures, so later ids lie above earlier ones.
+    /// </summary>
+    private static Drawing CreateWordPicture(string relationshipId, uint id, string name, long x, long y, long width, long height) =>
+        new(new DW.Anchor(
+            new DW.SimplePosition { X = 0, Y = 0 },
+            new DW.HorizontalPosition(new DW.PositionOffset(x.ToString(CultureInfo.InvariantCulture)))
+            {
+                RelativeFrom = DW.HorizontalRelativePositionValues.Page
+            },
+            new DW.VerticalPosition(new DW.PositionOffset(y.ToString(CultureInfo.InvariantCulture)))
+            {
+                RelativeFrom = DW.VerticalRelativePositionValues.Page
+            },
+            new DW.Extent { Cx = width, Cy = height },
+            new DW.EffectExtent { LeftEdge = 0, TopEdge = 0, RightEdge = 0, BottomEdge = 0 },
+            new DW.WrapNone(),
+            new DW.DocProperties { Id = id, Name = name },
+            new DW.NonVisualGraphicFrameDrawingProperties(new A.GraphicFrameLocks { NoChangeAspect = true }),
+            new A.Graphic(new A.GraphicData(new Pic.Picture(
+                new Pic.NonVisualPictureProperties(
+                    new Pic.NonVisualDrawingProperties { Id = id, Name = name },
+                    new Pic.NonVisualPictureDrawingProperties()),
+                new Pic.BlipFill(new A.Blip { Embed = relationshipId }, new A.Stretch(new A.FillRectangle())),
+                new Pic.ShapeProperties(
+                    new A.Transform2D(new A.Offset { X = 0, Y = 0 }, new A.Extents { Cx = width, Cy = height }),
+                    new A.PresetGeometry(new A.AdjustValueList()) { Preset = A.ShapeTypeValues.Rectangle })))
+            {
+                Uri = "http://schemas.openxmlformats.org/drawingml/2006/picture"
+            }))
+        {
+            DistanceFromTop = 0,
+            DistanceFromBottom = 0,
+            DistanceFromLeft = 0,
+            DistanceFromRight = 0,
+            SimplePos = false,
+            RelativeHeight = id,
+            BehindDoc = true,
+            Locked = false,
+            LayoutInCell = true,
+            AllowOverlap = true
+        });
 }

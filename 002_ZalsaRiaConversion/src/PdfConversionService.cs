@@ -28,12 +28,12 @@ public sealed partial class PdfConversionService
     public void ConvertToWord(IReadOnlyList<PageReference> pages, string destination)
     {
         // Word and PowerPoint both allow OCR, so scanned pages can still yield text.
-        WriteSafely(destination, path => WithConversionPages(pages, layout => CreateWordDocument(layout, path), allowOcr: true, ConversionTarget.Word));
+        WriteSafely(destination, path => WithConversionPages(pages, layout => CreateWordDocument(layout, path), enableOcr: true, ConversionTarget.Word));
     }
 
     public void ConvertToPowerPoint(IReadOnlyList<PageReference> pages, string destination)
     {
-        WriteSafely(destination, path => WithConversionPages(pages, layout => CreatePresentation(layout, path), allowOcr: true, ConversionTarget.PowerPoint));
+        WriteSafely(destination, path => WithConversionPages(pages, layout => CreatePresentation(layout, path), enableOcr: true, ConversionTarget.PowerPoint));
     }
 
     public IReadOnlyList<string> ConvertToImages(IReadOnlyList<PageReference> pages, string outputDirectory, string baseName)

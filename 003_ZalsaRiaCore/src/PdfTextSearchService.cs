@@ -206,7 +206,7 @@ public sealed class PdfTextSearchService
         return null;
     }
 
-    private static PdfTextHit CreateTextHit(Word word, double pageWidth, double pageHeight)
+    internal static PdfTextHit CreateTextHit(Word word, double pageWidth, double pageHeight)
     {
         var bounds = word.BoundingBox;
         // "Arial" is used when neither the word nor its first letter names a font.
@@ -291,7 +291,7 @@ public sealed class PdfTextSearchService
             : colors.GroupBy(color => color).OrderByDescending(group => group.Count()).First().Key;
     }
 
-    private static string NormalizeFontFamily(string fontName)
+    internal static string NormalizeFontFamily(string fontName)
     {
         var normalized = fontName.Trim().TrimStart('/');
         var subsetSeparator = normalized.IndexOf('+');
