@@ -289,6 +289,14 @@ public partial class MainWindow
         UpdateNavigationPanel();
     }
 
+    private void OpenSearchNavigation_Click(object sender, RoutedEventArgs e)
+    {
+        _navigationVisible = true;
+        _navigationOpen = true;
+        _navigationSection = NavigationSection.Search;
+        UpdateNavigationPanel();
+    }
+
     private void CloseNavigation_Click(object sender, RoutedEventArgs e)
     {
         _navigationOpen = false;
