@@ -8,8 +8,10 @@ using Serilog;
 using ZalsaRia.App.Models;
 using ZalsaRia.App.Services;
 using ZalsaRia.App.Views;
+using ZalsaRia.Conversion;
 using ZalsaRia.Core;
 using ZalsaRia.Core.Models;
+using ZalsaRia.Excel;
 
 namespace ZalsaRia.App.ViewModels;
 
@@ -61,20 +63,36 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         _ocr = ocr;
         _diagnostics = diagnostics;
         _session = new PdfDocumentSession(files);
-        _zoom = settings.DefaultZoom;
+        Zoom = settings.DefaultZoom;
         RefreshRecentFiles();
 
         OpenCommand = new RelayCommand(Open, () => !_isBusy);
         SaveCommand = new RelayCommand(() => _ = SaveAsync(_session.FilePath!), CanChangeDocument);
         SaveAsCommand = new RelayCommand(SaveAs, CanChangeDocument);
         SearchCommand = new RelayCommand(() => _ = SearchAsync(), () => HasOpenDocument);
-        DeleteCommand = new RelayCommand(DeleteSelectedPages, CanChangeDocument);
+        DeleteCommand = new RelayCommand(() => ChangePages(Delete), CanChangeDocument);
         PreviousCommand = new RelayCommand(() => SelectedIndex--, () => SelectedIndex > 0);
         NextCommand = new RelayCommand(() => SelectedIndex++, () => SelectedIndex >= 0 && SelectedIndex < Pages.Count - 1);
         ZoomInCommand = new RelayCommand(() => Zoom += 0.1, () => HasOpenDocument);
         ZoomOutCommand = new RelayCommand(() => Zoom -= 0.1, () => HasOpenDocument);
         UndoEditCommand = new RelayCommand(() => ApplyHistory(_session.UndoTextEdit(out var index), index), () => CanChangeDocument() && _session.CanUndoTextEdit);
         RedoEditCommand = new RelayCommand(() => ApplyHistory(_session.RedoTextEdit(out var index), index), () => CanChangeDocument() && _session.CanRedoTextEdit);
+        RotateLeftCommand = new RelayCommand(() => ChangePages(indices => Rotate(indices, clockwise: false)), CanChangeDocument);
+        RotateRightCommand = new RelayCommand(() => ChangePages(indices => Rotate(indices, clockwise: true)), CanChangeDocument);
+        MoveUpCommand = new RelayCommand(() => ChangePages(indices => Move(indices, -1)), CanChangeDocument);
+        MoveDownCommand = new RelayCommand(() => ChangePages(indices => Move(indices, 1)), CanChangeDocument);
+        DuplicateCommand = new RelayCommand(() => ChangePages(Duplicate), CanChangeDocument);
+        InsertPagesCommand = new RelayCommand(InsertPages, CanChangeDocument);
+        SplitCommand = new RelayCommand(() => _ = SplitAsync(), CanChangeDocument);
+        WatermarkCommand = new RelayCommand(AddWatermark, CanChangeDocument);
+        RemoveWatermarkCommand = new RelayCommand(RemoveWatermark, CanChangeDocument);
+        SetPasswordCommand = new RelayCommand(SetPassword, CanChangeDocument);
+        RemovePasswordCommand = new RelayCommand(RemovePassword, CanChangeDocument);
+        ConvertToWordCommand = new RelayCommand(() => ConvertDocument("Word document (*.docx)|*.docx", ".docx", (pages, path) => CreateConversion().ConvertToWord(pages, path)), CanChangeDocument);
+        ConvertToPowerPointCommand = new RelayCommand(() => ConvertDocument("PowerPoint presentation (*.pptx)|*.pptx", ".pptx", (pages, path) => CreateConversion().ConvertToPowerPoint(pages, path)), CanChangeDocument);
+        ConvertToExcelPerPageCommand = new RelayCommand(() => ConvertToExcel(ExcelWorksheetMode.OneWorksheetPerPage), CanChangeDocument);
+        ConvertToExcelSingleSheetCommand = new RelayCommand(() => ConvertToExcel(ExcelWorksheetMode.SingleWorksheet), CanChangeDocument);
+        ConvertToImagesCommand = new RelayCommand(ConvertToImages, CanChangeDocument);
     }
 
     public Window? Owner { get; set; }
@@ -99,6 +117,22 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
     public ICommand ZoomOutCommand { get; }
     public ICommand UndoEditCommand { get; }
     public ICommand RedoEditCommand { get; }
+    public ICommand RotateLeftCommand { get; }
+    public ICommand RotateRightCommand { get; }
+    public ICommand MoveUpCommand { get; }
+    public ICommand MoveDownCommand { get; }
+    public ICommand DuplicateCommand { get; }
+    public ICommand InsertPagesCommand { get; }
+    public ICommand SplitCommand { get; }
+    public ICommand WatermarkCommand { get; }
+    public ICommand RemoveWatermarkCommand { get; }
+    public ICommand SetPasswordCommand { get; }
+    public ICommand RemovePasswordCommand { get; }
+    public ICommand ConvertToWordCommand { get; }
+    public ICommand ConvertToPowerPointCommand { get; }
+    public ICommand ConvertToExcelPerPageCommand { get; }
+    public ICommand ConvertToExcelSingleSheetCommand { get; }
+    public ICommand ConvertToImagesCommand { get; }
 
     public int SelectedIndex
     {
@@ -425,18 +459,210 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
     private int[] SelectedPageIndices() =>
         (SelectedIndices.Count > 0 ? SelectedIndices : [SelectedIndex]).Where(index => index >= 0 && index < _session.Pages.Count).Distinct().Order().ToArray();
 
-    private void DeleteSelectedPages()
+    /// <summary>
+    /// Runs a change on the selected pages, then shows the pages again with the returned page
+    /// selected. The session's refusals are shown to the user.
+    /// </summary>
+    private void ChangePages(Func<int[], int> change)
     {
         var indices = SelectedPageIndices();
         if (indices.Length == 0) return;
-        if (indices.Length >= _session.Pages.Count)
+        try
         {
-            ShowError("The last page cannot be deleted.");
+            var selected = change(indices);
+            RebuildPages(selected);
+            NotifyDocumentChanged();
+        }
+        catch (Exception ex)
+        {
+            Log.Warning(ex, "Unable to change the pages");
+            ShowError(ex.Message);
+        }
+    }
+
+    private int Delete(int[] indices)
+    {
+        if (indices.Length >= _session.Pages.Count) throw new InvalidOperationException("The last page cannot be deleted.");
+        foreach (var index in indices.Reverse()) _session.Delete(index);
+        return indices[0];
+    }
+
+    private int Rotate(int[] indices, bool clockwise)
+    {
+        foreach (var index in indices) _session.Rotate(index, clockwise);
+        return indices[0];
+    }
+
+    /// <summary>
+    /// Moves the selected pages one place up or down together; nothing moves when the first of
+    /// them is already at that end.
+    /// </summary>
+    private int Move(int[] indices, int offset)
+    {
+        var ordered = offset < 0 ? indices : indices.Reverse().ToArray();
+        if (!_session.Move(ordered[0], offset)) return indices[0];
+        foreach (var index in ordered.Skip(1)) _session.Move(index, offset);
+        return indices[0] + offset;
+    }
+
+    private int Duplicate(int[] indices)
+    {
+        foreach (var index in indices.Reverse()) _session.Duplicate(index);
+        return indices[0] + 1;
+    }
+
+    /// <summary>
+    /// Inserts the pages of a chosen PDF after the selected page.
+    /// </summary>
+    private void InsertPages()
+    {
+        var dialog = new OpenFileDialog { Filter = "PDF files (*.pdf)|*.pdf", InitialDirectory = Settings.LastFolder ?? string.Empty };
+        if (dialog.ShowDialog(Owner) == true) ChangePages(_ => _session.Insert(dialog.FileName, SelectedIndex + 1) > 0 ? SelectedIndex + 1 : SelectedIndex);
+    }
+
+    /// <summary>
+    /// Writes every page, or each group of the ranges, to its own file in a chosen folder, with
+    /// the document's password.
+    /// </summary>
+    private async Task SplitAsync()
+    {
+        var pages = _session.Pages.ToArray();
+        var dialog = new SplitDialog(pages.Length) { Owner = Owner };
+        if (dialog.ShowDialog() != true) return;
+        var groups = dialog.SplitEveryPage
+            ? Enumerable.Range(0, pages.Length).Select(index => (IReadOnlyList<int>)[index]).ToArray()
+            : PdfPageRangeParser.ParseGroups(dialog.Ranges, pages.Length);
+        if (AskFolder() is not { } folder) return;
+        var password = _session.PasswordSecurity?.OpenPassword;
+        var baseName = Path.GetFileNameWithoutExtension(FileName);
+        await RunAsync("Split document", folder, () =>
+        {
+            for (var group = 0; group < groups.Count; group++)
+                _files.SavePages(groups[group].Select(index => pages[index]).ToArray(), Path.Combine(folder, $"{baseName}-part-{group + 1:000}.pdf"), password);
+            return $"Wrote {groups.Count} files to {folder}.";
+        });
+    }
+
+    /// <summary>
+    /// Adds the watermark the dialog describes, drawn by WatermarkBitmapFactory, to every page or
+    /// to the current page.
+    /// </summary>
+    private void AddWatermark()
+    {
+        var dialog = new WatermarkDialog { Owner = Owner };
+        if (dialog.ShowDialog() != true) return;
+        var watermark = WatermarkBitmapFactory.Create(dialog.WatermarkText, dialog.OpacityValue, dialog.Rotation,
+            dialog.FontFamilyName, dialog.FontSizeValue, dialog.Position);
+        var current = Math.Max(0, SelectedIndex);
+        _session.ApplyWatermark(dialog.ApplyToAllPages ? Enumerable.Range(0, _session.Pages.Count) : [current], watermark);
+        RebuildPages(current);
+        NotifyDocumentChanged();
+    }
+
+    private void RemoveWatermark()
+    {
+        if (!_session.RemoveWatermarks())
+        {
+            StatusMessage = "This document has no watermark";
             return;
         }
-        foreach (var index in indices.Reverse()) _session.Delete(index);
-        RebuildPages(indices[0]);
+        RebuildPages(SelectedIndex);
         NotifyDocumentChanged();
+    }
+
+    /// <summary>
+    /// Protects the document with a password from the next save on.
+    /// </summary>
+    private void SetPassword()
+    {
+        if (AskPassword("Set Password", "Enter the password needed to open this document (at least 12 characters):") is not { } password) return;
+        try
+        {
+            _session.SetPasswordSecurity(password);
+            NotifyDocumentChanged();
+            StatusMessage = "The password applies when the document is saved";
+        }
+        catch (ArgumentException ex)
+        {
+            ShowError(ex.Message.Replace($" (Parameter '{ex.ParamName}')", string.Empty));
+        }
+    }
+
+    private void RemovePassword()
+    {
+        StatusMessage = _session.RemovePasswordSecurity() ? "The password is removed when the document is saved" : "This document has no password";
+        NotifyDocumentChanged();
+    }
+
+    private PdfConversionService CreateConversion() =>
+        new(_files, _renderer, _ocr, _diagnostics is null ? null : _diagnostics.UpdateOperation);
+
+    private void ConvertToExcel(ExcelWorksheetMode mode) =>
+        ConvertDocument("Excel workbook (*.xlsx)|*.xlsx", ".xlsx", (pages, path) => new PdfExcelConversionService(_files, _renderer, _ocr).Convert(pages, path, mode));
+
+    /// <summary>
+    /// Converts the session's pages into a file the user chooses.
+    /// </summary>
+    private void ConvertDocument(string filter, string extension, Action<IReadOnlyList<PageReference>, string> convert)
+    {
+        var dialog = new SaveFileDialog
+        {
+            Filter = filter,
+            FileName = Path.GetFileNameWithoutExtension(FileName) + extension,
+            InitialDirectory = Path.GetDirectoryName(_session.FilePath) ?? string.Empty
+        };
+        if (dialog.ShowDialog(Owner) != true) return;
+        var pages = _session.Pages.ToArray();
+        _ = RunAsync("Convert document", dialog.FileName, () =>
+        {
+            convert(pages, dialog.FileName);
+            return $"Saved {Path.GetFileName(dialog.FileName)}.";
+        });
+    }
+
+    /// <summary>
+    /// Writes one PNG a page into a chosen folder.
+    /// </summary>
+    private void ConvertToImages()
+    {
+        if (AskFolder() is not { } folder) return;
+        var pages = _session.Pages.ToArray();
+        var baseName = Path.GetFileNameWithoutExtension(FileName);
+        _ = RunAsync("Convert to images", folder, () => $"Wrote {CreateConversion().ConvertToImages(pages, folder, baseName).Count} images to {folder}.");
+    }
+
+    /// <summary>
+    /// Runs work off the UI thread with the document locked against changes, and shows its outcome.
+    /// </summary>
+    private async Task RunAsync(string operation, string details, Func<string> work)
+    {
+        _diagnostics?.BeginOperation(operation, details);
+        _isBusy = true;
+        StatusMessage = $"{operation}...";
+        try
+        {
+            var outcome = await Task.Run(work);
+            _diagnostics?.CompleteOperation(outcome);
+            StatusMessage = outcome;
+            MessageBox.Show(Owner!, outcome, "ZalsaRia", MessageBoxButton.OK, MessageBoxImage.Information);
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex, "{Operation} failed for {Details}", operation, details);
+            _diagnostics?.CompleteOperation($"{operation} failed");
+            ShowError($"{operation} failed. {ex.Message}");
+        }
+        finally
+        {
+            _isBusy = false;
+            CommandManager.InvalidateRequerySuggested();
+        }
+    }
+
+    private string? AskFolder()
+    {
+        var dialog = new OpenFolderDialog { InitialDirectory = Path.GetDirectoryName(_session.FilePath) ?? string.Empty };
+        return dialog.ShowDialog(Owner) == true ? dialog.FolderName : null;
     }
 
     private void ApplyHistory(bool applied, int index)
