@@ -31,7 +31,7 @@ public sealed class ConversionTests : IDisposable
 
         using var document = WordprocessingDocument.Open(path, false);
         AssertValid(document);
-        var body = document.MainDocumentPart!.Document.Body!;
+        var body = document.MainDocumentPart!.Document!.Body!;
         var paragraphs = body.Descendants<W.Paragraph>().Select(paragraph => string.Concat(paragraph.Descendants<W.Text>().Select(item => item.Text))).ToArray();
         Assert.Contains("Quarterly report for the northern region", paragraphs);
         Assert.Contains("Prepared by the finance team", paragraphs);
@@ -54,9 +54,9 @@ public sealed class ConversionTests : IDisposable
 
         using var document = PresentationDocument.Open(path, false);
         AssertValid(document);
-        var slides = document.PresentationPart!.Presentation.SlideIdList!.Elements<DocumentFormat.OpenXml.Presentation.SlideId>()
+        var slides = document.PresentationPart!.Presentation!.SlideIdList!.Elements<DocumentFormat.OpenXml.Presentation.SlideId>()
             .Select(id => (SlidePart)document.PresentationPart.GetPartById(id.RelationshipId!))
-            .Select(slide => string.Join(" ", slide.Slide.Descendants<DocumentFormat.OpenXml.Drawing.Text>().Select(text => text.Text.Trim())))
+            .Select(slide => string.Join(" ", slide.Slide!.Descendants<DocumentFormat.OpenXml.Drawing.Text>().Select(text => text.Text.Trim())))
             .ToArray();
         Assert.Equal(2, slides.Length);
         Assert.Equal("First slide title with a second line", slides[0]);
@@ -99,9 +99,9 @@ public sealed class ConversionTests : IDisposable
 
         using var document = WordprocessingDocument.Open(path, false);
         AssertValid(document);
-        var text = string.Join(" ", document.MainDocumentPart!.Document.Body!.Descendants<W.Text>().Select(item => item.Text));
+        var text = string.Join(" ", document.MainDocumentPart!.Document!.Body!.Descendants<W.Text>().Select(item => item.Text));
         Assert.All("Delivery Apples Pears Plums 1.50 4.50".Split(' '), word => Assert.Contains(word, text));
-        var table = Assert.Single(document.MainDocumentPart.Document.Body!.Descendants<W.Table>());
+        var table = Assert.Single(document.MainDocumentPart.Document!.Body!.Descendants<W.Table>());
         // Cells of a scanned grid keep their words' height as exact line spacing, in twips.
         var exact = table.Descendants<W.SpacingBetweenLines>().Where(spacing => spacing.LineRule?.Value == W.LineSpacingRuleValues.Exact).ToArray();
         Assert.NotEmpty(exact);
@@ -123,7 +123,7 @@ public sealed class ConversionTests : IDisposable
         using (var document = WordprocessingDocument.Open(word, false))
         {
             AssertValid(document);
-            var text = string.Join(" ", document.MainDocumentPart!.Document.Body!.Descendants<W.Text>().Select(item => item.Text));
+            var text = string.Join(" ", document.MainDocumentPart!.Document!.Body!.Descendants<W.Text>().Select(item => item.Text));
             Assert.Contains("Replacement", text);
             Assert.Contains("Keep", text);
             Assert.DoesNotContain("Original", text);
@@ -132,7 +132,7 @@ public sealed class ConversionTests : IDisposable
         _service.ConvertToPowerPoint(session.Pages, slides);
         using (var document = PresentationDocument.Open(slides, false))
         {
-            var text = string.Join(" ", document.PresentationPart!.SlideParts.Single().Slide.Descendants<DocumentFormat.OpenXml.Drawing.Text>().Select(item => item.Text));
+            var text = string.Join(" ", document.PresentationPart!.SlideParts.Single().Slide!.Descendants<DocumentFormat.OpenXml.Drawing.Text>().Select(item => item.Text));
             Assert.Contains("Replacement", text);
             Assert.DoesNotContain("Original", text);
         }

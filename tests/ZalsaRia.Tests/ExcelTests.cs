@@ -102,14 +102,14 @@ public sealed class ExcelTests : IDisposable
         Assert.Empty(new OpenXmlValidator().Validate(document).Select(error => error.Description));
         var workbook = document.WorkbookPart!;
         // Blank cells take format 0, which must carry no border.
-        Assert.Equal(0u, workbook.WorkbookStylesPart!.Stylesheet.CellFormats!.Elements<CellFormat>().First().BorderId?.Value ?? 0);
-        return workbook.Workbook.Sheets!.Elements<DocumentFormat.OpenXml.Spreadsheet.Sheet>().Select(sheet =>
+        Assert.Equal(0u, workbook.WorkbookStylesPart!.Stylesheet!.CellFormats!.Elements<CellFormat>().First().BorderId?.Value ?? 0);
+        return workbook.Workbook!.Sheets!.Elements<DocumentFormat.OpenXml.Spreadsheet.Sheet>().Select(sheet =>
         {
             var part = (WorksheetPart)workbook.GetPartById(sheet.Id!);
-            var rows = part.Worksheet.Descendants<Row>()
+            var rows = part.Worksheet!.Descendants<Row>()
                 .Select(row => row.Elements<Cell>().Select(cell => cell.InnerText).Where(text => text.Length > 0).ToArray())
                 .Where(cells => cells.Length > 0).ToArray();
-            var drawn = part.DrawingsPart?.WorksheetDrawing.Descendants<DocumentFormat.OpenXml.Drawing.Text>().Select(text => text.Text).ToArray() ?? [];
+            var drawn = part.DrawingsPart?.WorksheetDrawing!.Descendants<DocumentFormat.OpenXml.Drawing.Text>().Select(text => text.Text).ToArray() ?? [];
             return new Sheet(sheet.Name!, rows, drawn);
         }).ToArray();
     }
