@@ -5,9 +5,6 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Vml;
 using DocumentFormat.OpenXml.Wordprocessing;
 using ZalsaRia.Core;
-using A = DocumentFormat.OpenXml.Drawing;
-using DW = DocumentFormat.OpenXml.Drawing.Wordprocessing;
-using Pic = DocumentFormat.OpenXml.Drawing.Pictures;
 namespace ZalsaRia.Conversion;
 public sealed partial class PdfConversionService
 {
@@ -170,62 +167,30 @@ public sealed partial class PdfConversionService
     }
 
     /// <summary>
-    /// The page background, the size of the page at its top left, behind the text.
+    /// The page background, the size of the page at its top left, behind the images and the text.
     /// </summary>
-    private static Drawing CreateWordBackground(string relationshipId, uint id, long widthEmu, long heightEmu) =>
-        CreateWordPicture(relationshipId, id, $"PDF page background {id}", 0, 0, widthEmu, heightEmu);
+    private static Picture CreateWordBackground(string relationshipId, uint id, long widthEmu, long heightEmu) =>
+        CreateWordPicture(relationshipId, $"ZalsaRia_Background_{id}", 0, 0, widthEmu / 12700d, heightEmu / 12700d, 1_000_000_000 + id);
 
     /// <summary>
     /// An image of the page at its place on the page, above the background and behind the text.
     /// </summary>
-    private static Drawing CreateWordImage(string relationshipId, uint id, ConversionImage image, ConversionPage page) =>
-        CreateWordPicture(relationshipId, id, $"PDF image {id}",
-            PointsToEmu(image.X * page.Width),
-            PointsToEmu(image.Y * page.Height),
-            Math.Max(1, PointsToEmu(image.Width * page.Width)),
-            Math.Max(1, PointsToEmu(image.Height * page.Height)));
+    private static Picture CreateWordImage(string relationshipId, uint id, ConversionImage image, ConversionPage page) =>
+        CreateWordPicture(relationshipId, $"ZalsaRia_Image_{id}", image.X * page.Width, image.Y * page.Height,
+            image.Width * page.Width, image.Height * page.Height, 500_000_000 + id);
 
     /// <summary>
-    /// A picture anchored to the page at an offset in EMU, not wrapped by text. The id also orders
-    /// the pictures, so later ids lie above earlier ones.
+    /// A picture placed on the page in points, drawn as the text boxes are so that their
+    /// z-indexes order them: the larger the depth, the further back, and the text boxes, at depths
+    /// below 500,000,000, lie in front.
     /// </summary>
-    private static Drawing CreateWordPicture(string relationshipId, uint id, string name, long x, long y, long width, long height) =>
-        new(new DW.Anchor(
-            new DW.SimplePosition { X = 0, Y = 0 },
-            new DW.HorizontalPosition(new DW.PositionOffset(x.ToString(CultureInfo.InvariantCulture)))
-            {
-                RelativeFrom = DW.HorizontalRelativePositionValues.Page
-            },
-            new DW.VerticalPosition(new DW.PositionOffset(y.ToString(CultureInfo.InvariantCulture)))
-            {
-                RelativeFrom = DW.VerticalRelativePositionValues.Page
-            },
-            new DW.Extent { Cx = width, Cy = height },
-            new DW.EffectExtent { LeftEdge = 0, TopEdge = 0, RightEdge = 0, BottomEdge = 0 },
-            new DW.WrapNone(),
-            new DW.DocProperties { Id = id, Name = name },
-            new DW.NonVisualGraphicFrameDrawingProperties(new A.GraphicFrameLocks { NoChangeAspect = true }),
-            new A.Graphic(new A.GraphicData(new Pic.Picture(
-                new Pic.NonVisualPictureProperties(
-                    new Pic.NonVisualDrawingProperties { Id = id, Name = name },
-                    new Pic.NonVisualPictureDrawingProperties()),
-                new Pic.BlipFill(new A.Blip { Embed = relationshipId }, new A.Stretch(new A.FillRectangle())),
-                new Pic.ShapeProperties(
-                    new A.Transform2D(new A.Offset { X = 0, Y = 0 }, new A.Extents { Cx = width, Cy = height }),
-                    new A.PresetGeometry(new A.AdjustValueList()) { Preset = A.ShapeTypeValues.Rectangle })))
-            {
-                Uri = "http://schemas.openxmlformats.org/drawingml/2006/picture"
-            }))
+    private static Picture CreateWordPicture(string relationshipId, string id, double left, double top, double width, double height, long depth) =>
+        new(new Shape(new ImageData { RelationshipId = relationshipId })
         {
-            DistanceFromTop = 0,
-            DistanceFromBottom = 0,
-            DistanceFromLeft = 0,
-            DistanceFromRight = 0,
-            SimplePos = false,
-            RelativeHeight = id,
-            BehindDoc = true,
-            Locked = false,
-            LayoutInCell = true,
-            AllowOverlap = true
+            Id = id,
+            Style = string.Create(
+                CultureInfo.InvariantCulture,
+                $"position:absolute;margin-left:{left:F2}pt;margin-top:{top:F2}pt;width:{width:F2}pt;height:{height:F2}pt;z-index:-{depth};mso-position-horizontal:absolute;mso-position-horizontal-relative:page;mso-position-vertical:absolute;mso-position-vertical-relative:page"),
+            Stroked = false
         });
 }

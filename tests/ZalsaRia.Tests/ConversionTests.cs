@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Validation;
 using ZalsaRia.Conversion;
@@ -43,6 +44,11 @@ public sealed class ConversionTests : IDisposable
         Assert.Equal(["Apples", "3", "1.50", "4.50"], rows[1]);
         Assert.Equal(["Pears", "2", "2.00", "4.00"], rows[2]);
         Assert.Contains(_log, line => line.StartsWith("Completed page 1 of 1"));
+        // The background, whose erased text areas are opaque, lies behind the text boxes and the table.
+        var depths = body.Descendants<DocumentFormat.OpenXml.Vml.Shape>().ToDictionary(
+            shape => shape.Id!.Value!, shape => -long.Parse(Regex.Match(shape.Style!.Value!, "z-index:(-?[0-9]+)").Groups[1].Value));
+        var background = Assert.Single(depths, depth => depth.Key.StartsWith("ZalsaRia_Background_"));
+        Assert.All(depths.Where(depth => depth.Key != background.Key), depth => Assert.True(depth.Value < background.Value));
     }
 
     [Fact]
