@@ -470,7 +470,7 @@ public sealed partial class PdfConversionService
                 y + index * lineHeight,
                 width,
                 lineHeight,
-                NormalizeFontFamily(fontFamily),
+                PdfTextSearchService.NormalizeFontFamily(fontFamily),
                 fontSize,
                 bold,
                 italic,
@@ -593,8 +593,6 @@ public sealed partial class PdfConversionService
     /// </summary>
     private static bool IsFlowingText(ConversionText text) =>
         text.Width > 0 && text.Height > 0 && ConversionTextElements.Count(text.Text) > 0;
-
-    private static string NormalizeFontFamily(string fontName) => PdfTextSearchService.NormalizeFontFamily(fontName);
 
     /// <summary>
     /// Groups text into lines from top to bottom. A word joins the latest line whose mean vertical
