@@ -220,10 +220,12 @@ public sealed class CoreTests : IDisposable
         Assert.False(session.HasWatermark);
         session.Save(_files.PathOf("removed.pdf"));
         using (var document = PdfDocument.Open(session.FilePath!))
+        {
             Assert.All(document.GetPages(), page => Assert.Empty(page.GetImages()));
+            Assert.Equal("Second page", document.GetPage(2).Text);
+        }
 
         session.ApplyWatermark([0, 0], new TextWatermark("DRAFT", 0.3, 0, green, Position: WatermarkPosition.Center));
-        session.ApplyWatermark([1], new TextWatermark("COPY", 1, 0, null, "Arial", 96, WatermarkPosition.BottomRight));
         session.Save(_files.PathOf("watermarked.pdf"));
         using (var document = PdfDocument.Open(session.FilePath!))
         {
@@ -231,12 +233,17 @@ public sealed class CoreTests : IDisposable
             Assert.Single(flattened.GetImages());
             Assert.Empty(flattened.Letters);
             Assert.Empty(flattened.Paths);
-            Assert.Single(document.GetPage(2).GetImages());
+            Assert.Empty(document.GetPage(2).GetImages());
+            Assert.Equal("Second page", document.GetPage(2).Text);
         }
         var renderer = new PdfRenderService();
         var first = renderer.Render(session.Pages[0], 595);
         Assert.Equal((0, 160, 0), TestFiles.PixelAt(first, 0.5, 0.5));
         Assert.Equal((255, 255, 255), TestFiles.PixelAt(first, 0.5, 0.3));
+
+        // A watermark without a picture is drawn from its text, here in the bottom right cell.
+        session.ApplyWatermark([1], new TextWatermark("COPY", 1, 0, null, "Arial", 96, WatermarkPosition.BottomRight));
+        session.Save(_files.PathOf("text-watermark.pdf"));
         var second = renderer.Render(session.Pages[1], 595);
         Assert.Contains(Enumerable.Range(0, 100), step => TestFiles.PixelAt(second, 0.7 + step * 0.002, 5 / 6.0).Red < 100);
         Assert.All(Enumerable.Range(0, 100), step => Assert.Equal(255, TestFiles.PixelAt(second, 0.2 + step * 0.002, 5 / 6.0).Red));
