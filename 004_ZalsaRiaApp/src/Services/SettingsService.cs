@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using ZalsaRia.App.Models;
 using Serilog;
 
@@ -8,6 +9,8 @@ namespace ZalsaRia.App.Services;
 public sealed class SettingsService(string appDataDirectory)
 {
     private readonly string _path = Path.Combine(appDataDirectory, "settings.json");
+    // The window position is NaN until one is stored, which JSON numbers cannot hold otherwise.
+    private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true, NumberHandling = JsonNumberHandling.AllowNamedFloatingPointLiterals };
     public AppSettings Current { get; private set; } = new();
 
     public AppSettings Load()
@@ -18,7 +21,7 @@ public sealed class SettingsService(string appDataDirectory)
             {
                 // A file holding JSON null falls back to defaults. Read or parse failures are
                 // logged and leave the previous Current in place.
-                Current = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(_path)) ?? new();
+                Current = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(_path), JsonOptions) ?? new();
             }
         }
         catch (Exception ex)
@@ -50,7 +53,7 @@ public sealed class SettingsService(string appDataDirectory)
         {
             // The settings folder may not exist yet on first save.
             Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-            File.WriteAllText(_path, JsonSerializer.Serialize(Current, new JsonSerializerOptions { WriteIndented = true }));
+            File.WriteAllText(_path, JsonSerializer.Serialize(Current, JsonOptions));
         }
         catch (Exception ex)
         {

@@ -227,7 +227,6 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
             });
             _settingsService.AddRecent(fullPath);
             RefreshRecentFiles();
-            SearchResults.Clear();
             _initialFitPending = true;
             RebuildPages(0);
             NotifyDocumentChanged();
@@ -342,6 +341,7 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
             fontFamily, hit.FontSize, fontSize, bold, italic, alignment, offsetX, offsetY, png, red, green, blue, false,
             hit.EraseWidth, hit.EraseHeight, hit.EraseX, hit.EraseY, hit.TextRed, hit.TextGreen, hit.TextBlue), hit.ExistingEditIndex);
         RefreshPage(index);
+        NotifyDocumentChanged();
         StatusMessage = "Text edit applied";
     }
 
@@ -674,10 +674,13 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
 
     /// <summary>
     /// Rebuilds the page list from the session, numbered in order; a page equal to one shown
-    /// before keeps its image, as does every page after saving when keepImages is set.
+    /// before keeps its image, as does every page after saving when keepImages is set. Search
+    /// results point at the pages of the moment of the search, so they go unless the pages were
+    /// only saved.
     /// </summary>
     private void RebuildPages(int selectIndex, bool keepImages = false)
     {
+        if (!keepImages) SearchResults.Clear();
         var previous = Pages.ToArray();
         var byPage = previous.GroupBy(item => item.Page).ToDictionary(group => group.Key, group => group.First());
         Pages.Clear();
@@ -696,14 +699,15 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
     }
 
     /// <summary>
-    /// Shows the session's page at the index again and renders it.
+    /// Gives the shown item the session's page at the index and renders it again; the item stays,
+    /// so the page list keeps its selection, and its old image shows until the new one is ready.
     /// </summary>
     private void RefreshPage(int index)
     {
         if (index < 0 || index >= Pages.Count) return;
-        Pages[index] = new PageThumbnailViewModel(_session.Pages[index], index + 1);
-        if (index == SelectedIndex) CurrentImage = null;
-        RenderAround(index);
+        var item = Pages[index];
+        item.Page = _session.Pages[index];
+        item.FullImageRenderTask = RenderPageAsync(item);
     }
 
     private void RenderAround(int index) =>
@@ -731,7 +735,8 @@ public sealed class MainWindowViewModel : ViewModelBase, IDisposable
         {
             var image = await RenderWithChangesAsync(page, reference => _preview.RenderAsync(reference, PreviewWidth));
             _diagnostics?.CompleteOperation($"Rendered {Path.GetFileName(page.SourcePath)} page {page.SourcePageIndex + 1}");
-            if (_disposed) return;
+            // A render of the item's page before a later text edit, undo or redo is stale.
+            if (_disposed || item.Page != page) return;
             (item.RenderedPixelWidth, item.RenderedPixelHeight) = (image.PixelWidth, image.PixelHeight);
             item.FullImage = image;
             if (SelectedIndex >= 0 && SelectedIndex < Pages.Count && ReferenceEquals(Pages[SelectedIndex], item)) CurrentImage = image;
