@@ -84,6 +84,11 @@ public sealed class ConversionTests : IDisposable
         Assert.True(upright.Height > upright.Width);
         Assert.Equal((upright.Height, upright.Width), (turned.Width, turned.Height));
         Assert.Equal(255, turned.GetPixel(10, 10).R);
+        // Turned clockwise, the line at the top left of the page runs down the right edge from the
+        // top; turned the other way it would run up the left edge from the bottom.
+        bool DarkAt(double x, double y) => turned.GetPixel((int)(x * turned.Width), (int)(y * turned.Height)).R < 100;
+        Assert.Contains(Enumerable.Range(0, 60), step => DarkAt(0.92, 0.12 + step * 0.001));
+        Assert.DoesNotContain(Enumerable.Range(0, 60), step => DarkAt(0.08, 0.82 + step * 0.001));
     }
 
     [Fact]

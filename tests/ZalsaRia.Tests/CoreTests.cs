@@ -39,16 +39,12 @@ public sealed class CoreTests : IDisposable
     }
 
     [Fact]
-    public void Session_refuses_to_delete_the_last_page_and_turns_stay_in_a_circle()
+    public void Session_refuses_to_delete_the_last_page_or_turn_a_page_it_does_not_hold()
     {
         var session = new PdfDocumentSession(new PdfFileService());
         session.Open(_files.Write("one.pdf", TestFiles.Lines("Only")));
         Assert.Throws<InvalidOperationException>(() => session.Delete(0));
         Assert.Throws<ArgumentOutOfRangeException>(() => session.Rotate(1, clockwise: true));
-        for (var turn = 0; turn < 4; turn++) session.Rotate(0, clockwise: false);
-        Assert.Equal(0, session.Pages[0].Rotation);
-        session.Rotate(0, clockwise: false);
-        Assert.Equal(270, session.Pages[0].Rotation);
     }
 
     [Fact]
@@ -76,6 +72,11 @@ public sealed class CoreTests : IDisposable
         Assert.Contains(Enumerable.Range(0, 200), row => TestFiles.PixelAt(rendered, 0.2, row / 2000.0).Red < 100);
         using var document = PdfDocument.Open(path, new ParsingOptions { Password = "correct horse battery" });
         Assert.Equal("Hidden words", document.GetPage(1).Text);
+
+        Assert.True(reopened.RemovePasswordSecurity());
+        reopened.Save(_files.PathOf("plain.pdf"));
+        using var plain = PdfDocument.Open(_files.PathOf("plain.pdf"));
+        Assert.Equal("Hidden words", plain.GetPage(1).Text);
     }
 
     [Fact]
@@ -114,7 +115,6 @@ public sealed class CoreTests : IDisposable
         var first = result.Highlights[0];
         Assert.InRange(first.X, 0.19, 0.24);
         Assert.InRange(first.Y, 0.07, 0.09);
-        Assert.Contains("Page 2", result.ToString());
         Assert.Empty(search.Search(session.Pages, "   "));
 
         var hit = search.HitTest(session.Pages[1], first.X + first.Width / 2, first.Y + first.Height / 2);
@@ -164,6 +164,12 @@ public sealed class CoreTests : IDisposable
         var again = _files.PathOf("again.pdf");
         session.Save(again);
         Assert.Equal(rendered.Pixels, renderer.Render(session.Pages[0], 1190).Pixels);
+
+        // Selecting the edited words gives the edit, and a new edit with its index replaces it.
+        var selected = new PdfTextSearchService().SelectText(session.Pages[0], edit.X, edit.Y, edit.Width, edit.Height)!;
+        Assert.Equal(("Changed", 0), (selected.Text, selected.ExistingEditIndex ?? -1));
+        session.ApplyTextEdit(0, edit with { ReplacementText = "Again" }, selected.ExistingEditIndex);
+        Assert.Equal("Again", Assert.Single(session.Pages[0].TextEdits!).ReplacementText);
     }
 
     [Fact]

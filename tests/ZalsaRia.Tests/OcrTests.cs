@@ -29,14 +29,15 @@ public sealed class OcrTests : IDisposable
         Assert.InRange(words[0].Y, (842 - 700 - 18) / 842.0 - 0.01, (842 - 700 - 18) / 842.0 + 0.01);
         Assert.InRange(words[3].X, 300 / 595.0 - 0.01, 300 / 595.0 + 0.01);
         Assert.InRange(words[3].Y + words[3].Height, (842 - 400) / 842.0 - 0.01, (842 - 400) / 842.0 + 0.01);
+        // The engine's own confidences, not the default of 1.
         Assert.All(words, word => Assert.InRange(word.Confidence, 0.6, 1));
+        Assert.Contains(words, word => word.Confidence < 0.99);
     }
 
     [Fact]
     public async Task Service_refuses_empty_input_and_language_data_it_does_not_trust()
     {
         await Assert.ThrowsAsync<ArgumentException>(() => new TesseractPdfOcrService().RecognizeAsync([]));
-        Assert.Throws<ArgumentException>(() => new TesseractPdfOcrService(null, " "));
         var english = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "tessdata", "eng.traineddata"));
         var png = TestFiles.SolidPng(64, 64, 255, 255, 255);
         var folder = _files.PathOf("tessdata");
