@@ -464,6 +464,8 @@ internal static class ExcelStructuredWorkbookWriter
             && !value.Contains('\n')
             && !value.Contains(' ')
             && (value.Length <= 1 || value[0] != '0' || !char.IsDigit(value[1]))
+            // A comma counts only as a thousands separator in groups of three, so "1,5" stays text.
+            && (!value.Contains(',') || System.Text.RegularExpressions.Regex.IsMatch(value, @"^[+-]?\d{1,3}(,\d{3})+(\.\d*)?$"))
             && double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _);
     }
 

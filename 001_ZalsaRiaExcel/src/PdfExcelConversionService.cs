@@ -46,7 +46,8 @@ public sealed class PdfExcelConversionService
                 .Where(word => !string.IsNullOrWhiteSpace(word.Text))
                 .Select(word => FromPdfWord(word, page.Width, page.Height))
                 .Where(IsUsefulText).ToList();
-            var usedOcr = ShouldUseOcr(words);
+            // Without an OCR service nothing replaces the text, so large images are kept.
+            var usedOcr = _ocr is not null && ShouldUseOcr(words);
             if (usedOcr && _ocr is not null)
             {
                 var ocrWords = _ocr.RecognizeAsync(PngEncoder.Encode(rendered)).GetAwaiter().GetResult()

@@ -32,6 +32,10 @@ public sealed class ExcelTests : IDisposable
         var single = Assert.Single(Convert(session.Pages, ExcelWorksheetMode.SingleWorksheet));
         AssertTable(single, "a");
         AssertTable(single, "b");
+
+        // A decimal comma keeps its text; a comma grouping thousands still makes a number.
+        session.Open(_files.Write("numbers.pdf", TestFiles.Table(["Item", "Share", "Count"], ["a", "1,5", "1,200"], ["b", "2,5", "2,400"], ["c", "3,5", "3,600"], ["d", "4,5", "4,800"])));
+        Assert.Contains(["a", "1,5", "1200"], Assert.Single(Convert(session.Pages, ExcelWorksheetMode.OneWorksheetPerPage)).Rows);
     }
 
     [Fact]
@@ -72,6 +76,8 @@ public sealed class ExcelTests : IDisposable
         session.Open(_files.Write("scan.pdf", (page, _) => page.AddPng(png, new(0, 0, 595, 842))));
         var scanned = Assert.Single(Convert(session.Pages, ExcelWorksheetMode.OneWorksheetPerPage));
         Assert.All("Scanned receipt total Thank you for shopping".Split(' '), word => Assert.Contains(word, scanned.AllText));
+        // Without an OCR service the page image stays in the sheet.
+        Assert.Equal(1, Assert.Single(Convert(session.Pages, ExcelWorksheetMode.OneWorksheetPerPage, new(new PdfFileService(), new PdfRenderService()))).Images);
 
         session.Open(_files.Write("edit.pdf", TestFiles.Lines("The quick brown fox jumps over the lazy dog", "Original words here")));
         var hit = new PdfTextSearchService().SelectText(session.Pages[0], 0.1, 0.1, 0.3, 0.02)!;
@@ -94,10 +100,10 @@ public sealed class ExcelTests : IDisposable
         }
     }
 
-    private Sheet[] Convert(IReadOnlyList<PageReference> pages, ExcelWorksheetMode mode)
+    private Sheet[] Convert(IReadOnlyList<PageReference> pages, ExcelWorksheetMode mode, PdfExcelConversionService? service = null)
     {
         var path = _files.PathOf($"{Guid.NewGuid():N}.xlsx");
-        _service.Convert(pages, path, mode);
+        (service ?? _service).Convert(pages, path, mode);
         using var document = SpreadsheetDocument.Open(path, false);
         Assert.Empty(new OpenXmlValidator().Validate(document).Select(error => error.Description));
         var workbook = document.WorkbookPart!;
@@ -110,11 +116,11 @@ public sealed class ExcelTests : IDisposable
                 .Select(row => row.Elements<Cell>().Select(cell => cell.InnerText).Where(text => text.Length > 0).ToArray())
                 .Where(cells => cells.Length > 0).ToArray();
             var drawn = part.DrawingsPart?.WorksheetDrawing!.Descendants<DocumentFormat.OpenXml.Drawing.Text>().Select(text => text.Text).ToArray() ?? [];
-            return new Sheet(sheet.Name!, rows, drawn);
+            return new Sheet(sheet.Name!, rows, drawn, part.DrawingsPart?.ImageParts.Count() ?? 0);
         }).ToArray();
     }
 
-    private sealed record Sheet(string Name, string[][] Rows, string[] DrawnText)
+    private sealed record Sheet(string Name, string[][] Rows, string[] DrawnText, int Images)
     {
         public string AllText => string.Join(" ", Rows.SelectMany(row => row).Concat(DrawnText));
     }
