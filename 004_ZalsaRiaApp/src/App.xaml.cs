@@ -59,7 +59,6 @@ public partial class App : Application
                 Environment.SpecialFolder.LocalApplicationData);
             var baseDirectory = Path.Combine(appDataDirectory, "ZalsaRia");
             Directory.CreateDirectory(baseDirectory);
-            MigrateLegacySettings(Path.Combine(appDataDirectory, "LeoPDF"), baseDirectory);
 
             // Logs roll daily with the date inserted before ".log". Only 14 files are kept, and
             // each file is capped at 1 GiB (1,073,741,824 bytes).
@@ -72,6 +71,8 @@ public partial class App : Application
                     fileSizeLimitBytes: 1L * 1024 * 1024 * 1024,
                     outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}")
                 .CreateLogger();
+            // Settings are migrated once the logger is set, so a failed copy is logged.
+            MigrateLegacySettings(Path.Combine(appDataDirectory, "LeoPDF"), baseDirectory);
             _diagnostics = new CrashDiagnosticsService(baseDirectory);
             _diagnostics.StartSession();
 
@@ -278,11 +279,18 @@ public partial class App : Application
         {
             Log.Warning(ex, "Unable to open the ZalsaRia default-app settings page");
             // If the app-specific settings page cannot open, fall back to the general default-apps
-            // page.
-            Process.Start(new ProcessStartInfo("ms-settings:defaultapps")
+            // page; if that fails too, the app goes on without it.
+            try
             {
-                UseShellExecute = true
-            });
+                Process.Start(new ProcessStartInfo("ms-settings:defaultapps")
+                {
+                    UseShellExecute = true
+                });
+            }
+            catch (Exception fallbackEx)
+            {
+                Log.Warning(fallbackEx, "Unable to open the default-app settings page");
+            }
         }
     }
 

@@ -28,6 +28,7 @@ public partial class MainWindow
     private double _panVerticalOffset;
     private double _savedHorizontalOffset;
     private double _savedVerticalOffset;
+    private bool _restoreOffsetsAfterMinimize;
     private CancellationTokenSource? _scrollRenderCancellation;
     private CancellationTokenSource? _thumbnailRenderCancellation;
     private Canvas? _editSurface;
@@ -498,9 +499,16 @@ public partial class MainWindow
             // extent, which may be smaller.
             _savedHorizontalOffset = scrollViewer.HorizontalOffset;
             _savedVerticalOffset = scrollViewer.VerticalOffset;
+            _restoreOffsetsAfterMinimize = true;
             EndPanning();
             return;
         }
+
+        // Switching between normal and maximized keeps the current position; only a window coming
+        // back from minimized gets its saved offsets.
+        if (!_restoreOffsetsAfterMinimize)
+            return;
+        _restoreOffsetsAfterMinimize = false;
 
         // Re-measure the page list after the window is restored, then clamp
         // and restore the scroll position saved when it was minimized.
@@ -619,9 +627,10 @@ public partial class MainWindow
         // size.
         var width = Math.Max(1, display.Width * surface.ActualWidth);
         var height = Math.Max(1, display.Height * surface.ActualHeight);
-        // This is the ratio of surface pixels to page units, measured by height. The editor uses
-        // it to preview the font size at the on-screen scale.
-        var previewScale = surface.ActualHeight / hit.PageHeight;
+        // This is the ratio of surface pixels to page units, measured by the height shown, which is
+        // the page's width on a page turned a quarter. The editor uses it to preview the font size
+        // at the on-screen scale.
+        var previewScale = surface.ActualHeight / (item.Page.Rotation % 180 == 0 ? hit.PageHeight : hit.PageWidth);
         var editor = new InlineTextEditor(
             hit.Text,
             hit.FontFamily,
