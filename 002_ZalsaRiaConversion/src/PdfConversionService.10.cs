@@ -88,9 +88,9 @@ public sealed partial class PdfConversionService
         var canPromoteForegroundObjects = orderedRegions.Any(region => region.IsForegroundObject);
         // The graphic source is a snapshot taken before any graphic region is erased, so later
         // crops still see pixels that earlier regions already painted over in the working buffer.
-        // Without foreground objects no copy is needed, because every crop happens before its own
-        // erase.
-        var graphicSource = canPromoteForegroundObjects ? pixels.ToArray() : pixels;
+        // This holds without foreground objects too, where a smaller region inside a larger one
+        // is cropped after the larger one's erase.
+        var graphicSource = pixels.ToArray();
 
         foreach (var region in orderedRegions)
         {
@@ -321,7 +321,7 @@ public sealed partial class PdfConversionService
         }
 
         // Sizes are reported in whole mebibytes. The managed figure does not force a collection.
-        var process = Process.GetCurrentProcess();
+        using var process = Process.GetCurrentProcess();
         _diagnosticLog(
             $"{message} Managed={GC.GetTotalMemory(false) / 1048576} MB; " +
             $"WorkingSet={process.WorkingSet64 / 1048576} MB.");

@@ -37,7 +37,7 @@ public sealed partial class PdfConversionService
                 new TableCellRightMargin { Type = TableWidthValues.Dxa, Width = 0 }));
 
         var tableGrid = new TableGrid(
-            table.ColumnWidths.Select(width => new GridColumn()));
+            table.ColumnWidths.Select(width => new GridColumn { Width = PointsToTwips(width).ToString() }));
         var wordTable = new Wordprocessing.Table(tableProperties, tableGrid);
         // Prefix sums of the column widths, one longer than the column count, so columnStarts[c]
         // is the left edge of column c and the last entry is the total width. Widths 120, 80 and
@@ -180,12 +180,11 @@ public sealed partial class PdfConversionService
             if (preserveVerticalPosition)
             {
                 var firstWordInRow = row.OrderBy(word => word.XMin).First();
-                // Each assignment to Tabs replaces the whole collection, so the paragraph keeps
-                // only the tab stop set last.
-                paragraphProperties.Tabs = new Tabs(new TabStop
+                // Tab stops are added to one collection, so every word keeps its own stop.
+                (paragraphProperties.Tabs ??= new Tabs()).Append(new TabStop
                 {
                     Val = TabStopValues.Left,
-                    Position = Math.Max(0, Math.Min(PointsToTwips(cellWidth), PointsToTwips(firstWordInRow.XMin * page.Width))),
+                    Position = Math.Max(0, Math.Min(PointsToTwips(cellWidth), PointsToTwips(firstWordInRow.XMin * page.Width - cellLeft))),
                     Leader = TabStopLeaderCharValues.None
                 });
                 paragraph.Append(
@@ -209,7 +208,7 @@ public sealed partial class PdfConversionService
                 {
                     var wordBeforeExactTextStart = wordBeforeExactText.XMin * page.Width - cellLeft;
                     var safeCellPosition = Math.Max(0, Math.Min(PointsToTwips(cellWidth), PointsToTwips(wordBeforeExactTextStart)));
-                    paragraphProperties.Tabs = new Tabs(new TabStop
+                    paragraphProperties.Tabs.Append(new TabStop
                     {
                         Val = TabStopValues.Left,
                         Position = safeCellPosition,
@@ -246,17 +245,9 @@ public sealed partial class PdfConversionService
                     var safeWordPosition = Math.Max(
                         PointsToTwips(exactTextWidth),
                         Math.Min(PointsToTwips(cellWidth), PointsToTwips(wordAfterExactTextStart)));
-                    paragraph.Append(
-                        new Wordprocessing.Run(
-                            CreateRunProperties(
-                                wordAfterExactText.FontSize,
-                                wordAfterExactText.IsBold,
-                                wordAfterExactText.IsItalic,
-                                wordAfterExactText.IsSmallCaps,
-                                wordAfterExactText.IsSuperscript,
-                                wordAfterExactText.IsSubscript),
-                            new TabChar()));
-                    paragraphProperties.Tabs = new Tabs(new TabStop
+                    // The row's text follows in one run from the first word's tab, so a later word
+                    // adds its stop and field but no tab of its own that would push that text on.
+                    paragraphProperties.Tabs.Append(new TabStop
                     {
                         Val = TabStopValues.Left,
                         Position = safeWordPosition,
@@ -282,48 +273,44 @@ public sealed partial class PdfConversionService
                 for (var wordIndex = 0; wordIndex < row.Count(); wordIndex++)
                 {
                     var word = row.OrderBy(word => word.XMin).ElementAt(wordIndex);
-                    var wordLeft = word.XMin * page.Width - cellLeft;
+                    // The frame is anchored to the page, so its place is the word's own on the
+                    // page, from the left and top edges. Frame sizes and places are in twips.
+                    var wordLeft = word.XMin * page.Width;
                     var wordWidth = DocumentWordWidthPoints(word, page);
-                    // Distance from the page bottom to the word's base, less the cell top and one
-                    // font size. A 700-point-tall page, YMin 0.5, cellTop 100 and size 10 gives
-                    // 700 - 350 - 100 - 10 = 240.
-                    var wordBottom = page.Height - word.YMin * page.Height - cellTop - word.FontSize;
-                    // The frame is twice the font size and never less than 2.
+                    var wordTop = word.YMin * page.Height;
+                    // The frame is twice the font size and never less than 2 points.
                     var height = Math.Max(2, word.FontSize * 2);
                     // The frame's vertical position is clamped at zero, so words that would sit
                     // above the page edge land at the top.
-                    var verticalPosition = Math.Max(0, (int)Math.Round(wordBottom));
+                    var verticalPosition = Math.Max(0, PointsToTwips(wordTop));
                     // A paragraph holds a single frame, so each pass replaces it and the
                     // paragraph keeps the last word's frame and position.
                     paragraph.ParagraphProperties.FrameProperties = new FrameProperties
                     {
-                        Width = ((int)Math.Round(wordWidth)).ToString(),
+                        Width = PointsToTwips(wordWidth).ToString(),
                         HorizontalPosition = HorizontalAnchorValues.Page,
                         VerticalPosition = VerticalAnchorValues.Page,
                         HeightType = HeightRuleValues.Exact,
-                        Height = (uint)Math.Round(height)
+                        Height = (uint)PointsToTwips(height)
                     };
-                    paragraph.ParagraphProperties.FrameProperties.X = ((int)Math.Round(wordLeft)).ToString();
+                    paragraph.ParagraphProperties.FrameProperties.X = PointsToTwips(wordLeft).ToString();
                     paragraph.ParagraphProperties.FrameProperties.Y = verticalPosition.ToString();
                     paragraphProperties.SnapToGrid = new SnapToGrid { Val = false };
                     foreach (var extraWord in row.Where(extraWord => extraWord != word))
                     {
                         var extraWordLeft = extraWord.XMin * page.Width - cellLeft;
-                        paragraph.Append(new Wordprocessing.Run(
-                            CreateRunProperties(
-                                extraWord.FontSize,
-                                extraWord.IsBold,
-                                extraWord.IsItalic,
-                                extraWord.IsSmallCaps,
-                                extraWord.IsSuperscript,
-                                extraWord.IsSubscript),
-                            new TabChar()));
-                        paragraphProperties.Tabs = new Tabs(new TabStop
+                        // The other words get a stop where the line has none yet; the row's text
+                        // is already written, so no tab follows it.
+                        var extraWordPosition = Math.Max(0, Math.Min(PointsToTwips(cellWidth), PointsToTwips(extraWordLeft)));
+                        if (paragraphProperties.Tabs.Elements<TabStop>().All(stop => stop.Position?.Value != extraWordPosition))
                         {
-                            Val = TabStopValues.Left,
-                            Position = Math.Max(0, Math.Min(PointsToTwips(cellWidth), PointsToTwips(extraWordLeft))),
-                            Leader = TabStopLeaderCharValues.None
-                        });
+                            paragraphProperties.Tabs.Append(new TabStop
+                            {
+                                Val = TabStopValues.Left,
+                                Position = extraWordPosition,
+                                Leader = TabStopLeaderCharValues.None
+                            });
+                        }
                     }
                 }
 
@@ -341,16 +328,19 @@ public sealed partial class PdfConversionService
                 // more than 15 percent.
                 if (word.HorizontalScale < 85 || word.HorizontalScale > 115)
                 {
-                    // The word's page-fraction width is scaled by the cell width, spread over its
+                    // The word's page-fraction width is scaled by the page width, spread over its
                     // text elements, less half the font size. The count is clamped to 1 or more to
                     // avoid dividing by zero.
-                    characterSpacing = ((word.XMax - word.XMin) * cellWidth / Math.Max(ConversionTextElements.Count(word.Text), 1)) - word.FontSize * 0.5;
+                    characterSpacing = ((word.XMax - word.XMin) * page.Width / Math.Max(ConversionTextElements.Count(word.Text), 1)) - word.FontSize * 0.5;
                 }
 
                 var wordLeft = word.XMin * page.Width - cellLeft;
-                if (isFirstRow && addLeader && previousRight == 0 && wordLeft > 0)
+                // Taken before the block below moves previousRight off zero, so the word's own tab
+                // stop gets the dot leader too.
+                var showLeader = isFirstRow && addLeader && previousRight == 0 && wordLeft > 0;
+                if (showLeader)
                 {
-                    paragraphProperties.Tabs = new Tabs(new TabStop
+                    (paragraphProperties.Tabs ??= new Tabs()).Append(new TabStop
                     {
                         Val = TabStopValues.Left,
                         Position = 0,
@@ -359,15 +349,12 @@ public sealed partial class PdfConversionService
                     paragraph.Append(new Wordprocessing.Run(
                         CreateRunProperties(word.FontSize, false, false, false, false, false),
                         new TabChar()));
-                    // A tiny nonzero value marks the leader as already emitted, so the check below
-                    // sees previousRight != 0.
+                    // A tiny nonzero value marks the leader as already emitted, so later words of
+                    // the line get none.
                     previousRight = 0.1;
                 }
 
                 var fieldWordWidth = Math.Max(1, DocumentWordWidthPoints(word, page) + characterSpacing);
-                // Repeats the leader test. Since the block above has just moved previousRight off
-                // zero whenever this holds, it is true only when that block did not run.
-                var showLeader = isFirstRow && addLeader && previousRight == 0 && wordLeft > 0;
                 var forcedTabPosition = new Lazy<int>(() =>
                 {
                     // The tab stop is the largest of three limits: the end of the previous text,
@@ -382,15 +369,17 @@ public sealed partial class PdfConversionService
                                 PointsToTwips(word.XMin * page.Width - cellLeft))));
                 });
 
-                paragraphProperties.Tabs = new Tabs(new TabStop
+                (paragraphProperties.Tabs ??= new Tabs()).Append(new TabStop
                 {
                     Val = TabStopValues.Left,
                     Position = forcedTabPosition.Value,
                     Leader = showLeader ? TabStopLeaderCharValues.Dot : TabStopLeaderCharValues.None
                 });
-                paragraph.Append(new Wordprocessing.Run(
-                    CreateRunProperties(word.FontSize, false, false, false, false, false),
-                    new TabChar()));
+                // With a leader, the tab written above already leads to this stop.
+                if (!showLeader)
+                    paragraph.Append(new Wordprocessing.Run(
+                        CreateRunProperties(word.FontSize, false, false, false, false, false),
+                        new TabChar()));
                 // Field names are built from the cell position and the word id, so each word on
                 // the page gets its own PAGEREF target.
                 paragraph.Append(new SimpleField

@@ -55,6 +55,9 @@ public sealed partial class PdfConversionService
                 // at least 3 higher and at least 18% higher. For example, an existing score of 20
                 // needs 23.6. An empty primary result always yields to the secondary.
                 var selected = existing.Length == 0 || candidateScore >= existingScore + Math.Max(3, existingScore * .18) ? candidate : existing;
+                // The cell's primary words are already in the merged list; they leave it first, so
+                // the chosen words appear once and a losing primary word not at all.
+                merged.RemoveAll(word => existing.Contains(word));
                 merged.AddRange(selected);
             }
         }

@@ -268,9 +268,9 @@ public sealed partial class PdfConversionService
             {
                 end++;
             }
-            // Only a strictly longer run replaces the current one, so on ties the leftmost run
-            // wins.
-            if (end - column > lastColumn - firstColumn)
+            // The first run is always taken; after it, only a strictly longer run replaces the
+            // current one, so on ties the leftmost run wins.
+            if (firstColumn < 0 || end - column > lastColumn - firstColumn)
             {
                 firstColumn = column;
                 lastColumn = end;

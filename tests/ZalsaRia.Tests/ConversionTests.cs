@@ -25,7 +25,7 @@ public sealed class ConversionTests : IDisposable
         var session = Open("report.pdf", (page, font) =>
         {
             TestFiles.Lines("Quarterly report for the northern region", "Prepared by the finance team")(page, font);
-            TestFiles.Table(["Item", "Count", "Price", "Total"], ["Apples", "3", "1.50", "4.50"], ["Pears", "2", "2.00", "4.00"])(page, font);
+            TestFiles.Table(["Item", "Count", "Price", "Total"], ["Red apples", "3", "1.50", "4.50"], ["Pears", "2", "2.00", "4.00"])(page, font);
         });
         var path = _files.PathOf("report.docx");
         _service.ConvertToWord(session.Pages, path);
@@ -41,8 +41,11 @@ public sealed class ConversionTests : IDisposable
             .Select(row => row.Elements<W.TableCell>().Select(cell => string.Join(" ", cell.Descendants<W.Text>().Select(item => item.Text))).ToArray())
             .ToArray();
         Assert.Equal(["Item", "Count", "Price", "Total"], rows[0]);
-        Assert.Equal(["Apples", "3", "1.50", "4.50"], rows[1]);
+        Assert.Equal(["Red apples", "3", "1.50", "4.50"], rows[1]);
         Assert.Equal(["Pears", "2", "2.00", "4.00"], rows[2]);
+        // Each word of a cell keeps its own tab stop.
+        var twoWords = table.Descendants<W.Paragraph>().Single(paragraph => paragraph.InnerText.Contains("Red"));
+        Assert.Equal(2, twoWords.ParagraphProperties!.Tabs!.Elements<W.TabStop>().Count());
         Assert.Contains(_log, line => line.StartsWith("Completed page 1 of 1"));
         // The background, whose erased text areas are opaque, lies behind the text boxes and the table.
         var depths = body.Descendants<DocumentFormat.OpenXml.Vml.Shape>().ToDictionary(
@@ -97,7 +100,7 @@ public sealed class ConversionTests : IDisposable
         var source = _files.Write("table.pdf", (page, font) =>
         {
             page.AddText("Delivery note", 20, new(72, 760), font);
-            TestFiles.Table(["Item", "Count", "Price", "Total"], ["Apples", "3", "1.50", "4.50"], ["Pears", "2", "2.00", "4.00"], ["Plums", "5", "0.50", "2.50"])(page, font);
+            TestFiles.Table(["Item", "Count", "Price", "Total"], ["Red apples", "3", "1.50", "4.50"], ["Pears", "2", "2.00", "4.00"], ["Plums", "5", "0.50", "2.50"])(page, font);
             // A tall last row, as for a signature box, below the four rows of 24 points.
             page.DrawLine(new(50, 604), new(50, 480));
             page.DrawLine(new(450, 604), new(450, 480));
@@ -111,12 +114,24 @@ public sealed class ConversionTests : IDisposable
         using var document = WordprocessingDocument.Open(path, false);
         AssertValid(document);
         var text = string.Join(" ", document.MainDocumentPart!.Document!.Body!.Descendants<W.Text>().Select(item => item.Text));
-        Assert.All("Delivery Apples Pears Plums 1.50 4.50".Split(' '), word => Assert.Contains(word, text));
+        Assert.All("Delivery apples Pears Plums 1.50 4.50".Split(' '), word => Assert.Contains(word, text));
         var table = Assert.Single(document.MainDocumentPart.Document!.Body!.Descendants<W.Table>());
         // Cells of a scanned grid keep their words' height as exact line spacing, in twips.
         var exact = table.Descendants<W.SpacingBetweenLines>().Where(spacing => spacing.LineRule?.Value == W.LineSpacingRuleValues.Exact).ToArray();
         Assert.NotEmpty(exact);
         Assert.All(exact, spacing => Assert.InRange(int.Parse(spacing.Line!), 100, 600));
+        // A line is one tab to its place in the cell, then its words once, in a frame at its place
+        // on the page, in twips.
+        var lines = table.Descendants<W.Paragraph>().Where(paragraph => paragraph.ParagraphProperties?.FrameProperties is not null).ToArray();
+        Assert.Single(lines, line => line.InnerText == "Red\u00A0apples");
+        Assert.All(lines, line => Assert.Equal(line.InnerText.Split('\u00A0').Distinct(), line.InnerText.Split('\u00A0')));
+        Assert.All(lines, line =>
+        {
+            Assert.Single(line.Descendants<W.TabChar>());
+            Assert.InRange(line.ParagraphProperties!.Tabs!.Elements<W.TabStop>().First().Position!.Value, 0, 400);
+            Assert.InRange(int.Parse(line.ParagraphProperties.FrameProperties!.X!), 1000, 9000);
+            Assert.InRange(int.Parse(line.ParagraphProperties.FrameProperties.Y!), 2800, 7300);
+        });
     }
 
     [Fact]
