@@ -464,10 +464,16 @@ internal static class ExcelStructuredWorkbookWriter
             && !value.Contains('\n')
             && !value.Contains(' ')
             && (value.Length <= 1 || value[0] != '0' || !char.IsDigit(value[1]))
-            // A comma counts only as a thousands separator in groups of three, so "1,5" stays text.
-            && (!value.Contains(',') || System.Text.RegularExpressions.Regex.IsMatch(value, @"^[+-]?\d{1,3}(,\d{3})+(\.\d*)?$"))
+            && CommasGroupThousands(value)
             && double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out _);
     }
+
+    /// <summary>
+    /// A comma counts only as a thousands separator in groups of three, so "1,200" is a number and
+    /// the decimal comma of "1,5" keeps the text. Text without a comma passes.
+    /// </summary>
+    internal static bool CommasGroupThousands(string value) =>
+        !value.Contains(',') || System.Text.RegularExpressions.Regex.IsMatch(value, @"^[+-]?\d{1,3}(,\d{3})+(\.\d*)?$");
 
     /// <summary>
     /// This is a one-based column letter conversion: 1 gives A, 26 gives Z and 27 gives AA. Zero or

@@ -668,7 +668,7 @@ internal static class ExcelWorkbookWriter
         // are not lost. Multi-word or multi-line text also stays as text, and so does a comma that
         // does not group thousands, such as the decimal comma of "1,5".
         if (trimmed.Length == 0 || trimmed.Contains('\n') || trimmed.Contains(' ') || (trimmed.Length > 1 && trimmed[0] == '0' && char.IsDigit(trimmed[1]))
-            || (trimmed.Contains(',') && !System.Text.RegularExpressions.Regex.IsMatch(trimmed, @"^[+-]?\d{1,3}(,\d{3})+(\.\d*)?$")))
+            || !ExcelStructuredWorkbookWriter.CommasGroupThousands(trimmed))
             return false;
         return double.TryParse(
             trimmed,
