@@ -29,7 +29,7 @@ internal static class ExcelStructuredWorkbookWriter
 
         // A combined sheet reuses the first table's header and widths, so every page must have the
         // same column count or structured output is abandoned.
-        if (mode == ExcelWorksheetMode.Combined && tables.Select(table => table.ColumnCount).Distinct().Count() != 1)
+        if (mode == ExcelWorksheetMode.SingleWorksheet && tables.Select(table => table.ColumnCount).Distinct().Count() != 1)
             return false;
 
         using var document = SpreadsheetDocument.Create(path, SpreadsheetDocumentType.Workbook);
@@ -37,7 +37,7 @@ internal static class ExcelStructuredWorkbookWriter
         workbook.Workbook = new Workbook(new BookViews(new WorkbookView()));
         WriteStyles(workbook.AddNewPart<WorkbookStylesPart>());
         var sheets = workbook.Workbook.AppendChild(new Sheets());
-        if (mode == ExcelWorksheetMode.Combined)
+        if (mode == ExcelWorksheetMode.SingleWorksheet)
         {
             var worksheet = workbook.AddNewPart<WorksheetPart>();
             WriteStructuredSheet(worksheet, pages, tables, combined: true);

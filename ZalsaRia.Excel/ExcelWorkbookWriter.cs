@@ -22,7 +22,7 @@ internal static class ExcelWorkbookWriter
         if (ExcelStructuredWorkbookWriter.TryWrite(pages, path, mode))
             return;
 
-        if (mode == ExcelWorksheetMode.OneWorksheetPerDocument)
+        if (mode == ExcelWorksheetMode.SingleWorksheet)
         {
             ExcelStructuredWorkbookWriter.WriteSimpleCombined(pages, path);
             return;

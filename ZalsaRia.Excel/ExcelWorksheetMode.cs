@@ -14,10 +14,4 @@ public enum ExcelWorksheetMode
     /// Each extracted page is placed on its own Excel worksheet.
     /// </summary>
     OneWorksheetPerPage,
-
-    /// <summary>
-    /// Other names of <see cref="SingleWorksheet"/> that the workbook writers use.
-    /// </summary>
-    Combined = SingleWorksheet,
-    OneWorksheetPerDocument = SingleWorksheet,
 }
