@@ -94,7 +94,6 @@ internal static class ExcelWorkbookWriter
 
         public uint GetStyle(ExcelText source, int borderMask, string? fill, bool wrap, bool centered)
         {
-            var state = new BorderState { borderMask = borderMask };
             // Font size is rounded to the nearest half point both here and in the written Font, so
             // 10.3 and 10.2 share one font entry of 10.5 and 10.
             var fontKey = $"{source.FontFamily}|{Math.Round(source.FontSize * 2) / 2}|{source.Bold}|{source.Italic}|{source.ColorHex}";
@@ -138,16 +137,16 @@ internal static class ExcelWorkbookWriter
 
             // Border entries are cached per mask; mask bits are 1 left, 2 right, 4 top, 8 bottom,
             // and mask 0 is the empty border seeded in the constructor.
-            if (!_borderIds.TryGetValue(state.borderMask, out var borderId))
+            if (!_borderIds.TryGetValue(borderMask, out var borderId))
             {
                 _borders.Append(new Border(
-                    Left(ref state),
-                    Right(ref state),
-                    Top(ref state),
-                    Bottom(ref state),
+                    Left(borderMask),
+                    Right(borderMask),
+                    Top(borderMask),
+                    Bottom(borderMask),
                     new DiagonalBorder()));
                 borderId = (uint)_borders.ChildElements.Count - 1;
-                _borderIds[state.borderMask] = borderId;
+                _borderIds[borderMask] = borderId;
             }
 
             var key = $"{fontId}|{fillId}|{borderId}|{wrap}|{centered}";
@@ -161,7 +160,7 @@ internal static class ExcelWorkbookWriter
                 BorderId = borderId,
                 ApplyFont = true,
                 ApplyFill = fillId != 0,
-                ApplyBorder = state.borderMask != 0,
+                ApplyBorder = borderMask != 0,
                 ApplyAlignment = true,
                 Alignment = new Alignment
                 {
@@ -169,7 +168,7 @@ internal static class ExcelWorkbookWriter
                     Vertical = VerticalAlignmentValues.Center,
                     WrapText = wrap,
                     ShrinkToFit = false,
-                    Indent = (uint)(state.borderMask == 0 ? 0 : 1)
+                    Indent = (uint)(borderMask == 0 ? 0 : 1)
                 }
             };
             _formats.Append(format);
@@ -198,55 +197,50 @@ internal static class ExcelWorkbookWriter
             _part.Stylesheet.Save();
         }
 
-        private static Color gray() => new() { Rgb = "FF6B7280" };
+        private static Color Gray() => new() { Rgb = "FF6B7280" };
 
-        private static LeftBorder Left(ref BorderState state)
+        private static LeftBorder Left(int borderMask)
         {
             var border = new LeftBorder();
-            if ((state.borderMask & 1) != 0)
+            if ((borderMask & 1) != 0)
             {
                 border.Style = BorderStyleValues.Thin;
-                border.Append(gray());
+                border.Append(Gray());
             }
             return border;
         }
 
-        private static RightBorder Right(ref BorderState state)
+        private static RightBorder Right(int borderMask)
         {
             var border = new RightBorder();
-            if ((state.borderMask & 2) != 0)
+            if ((borderMask & 2) != 0)
             {
                 border.Style = BorderStyleValues.Thin;
-                border.Append(gray());
+                border.Append(Gray());
             }
             return border;
         }
 
-        private static TopBorder Top(ref BorderState state)
+        private static TopBorder Top(int borderMask)
         {
             var border = new TopBorder();
-            if ((state.borderMask & 4) != 0)
+            if ((borderMask & 4) != 0)
             {
                 border.Style = BorderStyleValues.Thin;
-                border.Append(gray());
+                border.Append(Gray());
             }
             return border;
         }
 
-        private static BottomBorder Bottom(ref BorderState state)
+        private static BottomBorder Bottom(int borderMask)
         {
             var border = new BottomBorder();
-            if ((state.borderMask & 8) != 0)
+            if ((borderMask & 8) != 0)
             {
                 border.Style = BorderStyleValues.Thin;
-                border.Append(gray());
+                border.Append(Gray());
             }
             return border;
-        }
-
-        private struct BorderState
-        {
-            public int borderMask;
         }
     }
 
