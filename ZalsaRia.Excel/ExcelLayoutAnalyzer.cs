@@ -107,8 +107,6 @@ internal static class ExcelLayoutAnalyzer
                     FlushCurrentRun();
                 }
 
-                continue;
-
                 void FlushCurrentRun()
                 {
                     // Length counts any bridged gap pixels inside the run.
@@ -117,9 +115,7 @@ internal static class ExcelLayoutAnalyzer
                         return;
                     }
 
-                    var fixedLimit = horizontal ? page.Height : page.Width;
-                    var varyingLimit = horizontal ? page.Width : page.Height;
-                    segments.Add(new LineSegment(horizontal, primary / (double)fixedLimit, start / (double)varyingLimit, last / (double)varyingLimit));
+                    segments.Add(new LineSegment(horizontal, primary / (double)primaryLimit, start / (double)secondaryLimit, last / (double)secondaryLimit));
                 }
             }
         }
@@ -139,9 +135,9 @@ internal static class ExcelLayoutAnalyzer
         var parent = Enumerable.Range(0, horizontal.Length + vertical.Length).ToArray();
         for (var horizontalIndex = 0; horizontalIndex < horizontal.Length; horizontalIndex++)
         {
-            for (var verticalCandidateIndex = 0; verticalCandidateIndex < vertical.Length; verticalCandidateIndex++)
+            for (var verticalIndex = 0; verticalIndex < vertical.Length; verticalIndex++)
             {
-                var verticalSegment = vertical[verticalCandidateIndex];
+                var verticalSegment = vertical[verticalIndex];
                 var horizontalSegment = horizontal[horizontalIndex];
                 // The 0.004 slack lets lines that stop just short of each other still join one
                 // grid.
@@ -151,7 +147,7 @@ internal static class ExcelLayoutAnalyzer
                               horizontalSegment.Coordinate <= verticalSegment.End + 0.004;
                 if (crosses)
                 {
-                    Union(horizontalIndex, horizontal.Length + verticalCandidateIndex);
+                    Union(horizontalIndex, horizontal.Length + verticalIndex);
                 }
             }
         }

@@ -147,15 +147,15 @@ internal static class ExcelStructuredWorkbookWriter
         var last = ColumnName(columnCount);
         // Column 4, or the last column if there are fewer, starts the right-hand zone. Column 3
         // holds the centred title.
-        var middle = Math.Min(4, columnCount);
+        var rightColumn = Math.Min(4, columnCount);
         var center = Math.Min(3, columnCount);
         var row = NewRow(rowNumber, 30);
         row.Append(TextCell(1, rowNumber, metadata.TopLeft, 1));
         if (columnCount >= 2) merges.Add(new MergeCell { Reference = $"A{rowNumber}:B{rowNumber}" });
         row.Append(TextCell(center, rowNumber, metadata.TopCenter, 2));
-        row.Append(TextCell(middle, rowNumber, metadata.TopRight, 6));
-        // The right-hand text spans from the middle column to the last column when there is room.
-        if (middle < columnCount) merges.Add(new MergeCell { Reference = $"{ColumnName(middle)}{rowNumber}:{last}{rowNumber}" });
+        row.Append(TextCell(rightColumn, rowNumber, metadata.TopRight, 6));
+        // The right-hand text spans from the right column to the last column when there is room.
+        if (rightColumn < columnCount) merges.Add(new MergeCell { Reference = $"{ColumnName(rightColumn)}{rowNumber}:{last}{rowNumber}" });
         rows.Add(row);
         rowNumber++;
 
@@ -164,11 +164,11 @@ internal static class ExcelStructuredWorkbookWriter
         if (columnCount >= 2) detailRow.Append(TextCell(2, rowNumber, metadata.BottomLeftValue, 1));
         // The left value is merged across B:C only when a third column exists.
         if (columnCount >= 3) merges.Add(new MergeCell { Reference = $"B{rowNumber}:C{rowNumber}" });
-        detailRow.Append(TextCell(middle, rowNumber, metadata.BottomRightLabel, 1));
-        if (middle < columnCount)
+        detailRow.Append(TextCell(rightColumn, rowNumber, metadata.BottomRightLabel, 1));
+        if (rightColumn < columnCount)
         {
-            detailRow.Append(TextCell(middle + 1, rowNumber, metadata.BottomRightValue, 1));
-            if (middle + 1 < columnCount) merges.Add(new MergeCell { Reference = $"{ColumnName(middle + 1)}{rowNumber}:{last}{rowNumber}" });
+            detailRow.Append(TextCell(rightColumn + 1, rowNumber, metadata.BottomRightValue, 1));
+            if (rightColumn + 1 < columnCount) merges.Add(new MergeCell { Reference = $"{ColumnName(rightColumn + 1)}{rowNumber}:{last}{rowNumber}" });
         }
         rows.Add(detailRow);
         rowNumber++;
@@ -178,22 +178,22 @@ internal static class ExcelStructuredWorkbookWriter
     /// With twoRows false, the transaction pair gets one merged cell with "In Out" on a second
     /// line. With twoRows true, the title sits above separate In and Out cells.
     /// </summary>
-    private static void WriteHeader(List<Row> rows, List<MergeCell> merges, IReadOnlyList<CellData> header, ValueTuple<int, int>? transaction, bool twoRows, ref int rowNumber)
+    private static void WriteHeader(List<Row> rows, List<MergeCell> merges, IReadOnlyList<CellData> header, (int First, int Last)? transaction, bool twoRows, ref int rowNumber)
     {
         if (!twoRows)
         {
             var row = NewRow(rowNumber, 34);
             for (var column = 0; column < header.Count; column++)
             {
-                if (transaction is { } span && column == span.Item1)
+                if (transaction is { } span && column == span.First)
                 {
                     row.Append(TextCell(column + 1, rowNumber, TransactionTitle(header, span, true), 3));
                     // Blank styled cells fill the rest of the merged range so its border draws
                     // across every column.
-                    for (var fill = span.Item1 + 1; fill <= span.Item2; fill++) row.Append(TextCell(fill + 1, rowNumber, string.Empty, 3));
-                    merges.Add(new MergeCell { Reference = $"{ColumnName(column + 1)}{rowNumber}:{ColumnName(span.Item2 + 1)}{rowNumber}" });
+                    for (var fill = span.First + 1; fill <= span.Last; fill++) row.Append(TextCell(fill + 1, rowNumber, string.Empty, 3));
+                    merges.Add(new MergeCell { Reference = $"{ColumnName(column + 1)}{rowNumber}:{ColumnName(span.Last + 1)}{rowNumber}" });
                     // This jumps past the columns already covered by the merge.
-                    column = span.Item2;
+                    column = span.Last;
                     continue;
                 }
                 row.Append(TextCell(column + 1, rowNumber, header[column].Text, 3));
@@ -207,16 +207,16 @@ internal static class ExcelStructuredWorkbookWriter
         var bottom = NewRow(rowNumber + 1, 22);
         for (var column = 0; column < header.Count; column++)
         {
-            if (transaction is { } span && column == span.Item1)
+            if (transaction is { } span && column == span.First)
             {
                 top.Append(TextCell(column + 1, rowNumber, TransactionTitle(header, span, false), 3));
-                for (var fill = span.Item1 + 1; fill <= span.Item2; fill++) top.Append(TextCell(fill + 1, rowNumber, string.Empty, 3));
-                merges.Add(new MergeCell { Reference = $"{ColumnName(column + 1)}{rowNumber}:{ColumnName(span.Item2 + 1)}{rowNumber}" });
+                for (var fill = span.First + 1; fill <= span.Last; fill++) top.Append(TextCell(fill + 1, rowNumber, string.Empty, 3));
+                merges.Add(new MergeCell { Reference = $"{ColumnName(column + 1)}{rowNumber}:{ColumnName(span.Last + 1)}{rowNumber}" });
                 bottom.Append(TextCell(column + 1, rowNumber + 1, "In", 3));
                 // "Out" goes under the last column of the span. With the adjacent pair that
                 // FindTransactionColumns returns, this is the column after "In".
-                bottom.Append(TextCell(span.Item2 + 1, rowNumber + 1, "Out", 3));
-                column = span.Item2;
+                bottom.Append(TextCell(span.Last + 1, rowNumber + 1, "Out", 3));
+                column = span.Last;
                 continue;
             }
             top.Append(TextCell(column + 1, rowNumber, header[column].Text, 3));
@@ -230,13 +230,13 @@ internal static class ExcelStructuredWorkbookWriter
         rowNumber += 2;
     }
 
-    private static string TransactionTitle(IReadOnlyList<CellData> header, ValueTuple<int, int> span, bool includeSubheaders)
+    private static string TransactionTitle(IReadOnlyList<CellData> header, (int First, int Last) span, bool includeSubheaders)
     {
         // The span's header words are pooled, In and Out are dropped, and repeats are removed
         // case-insensitively. For example, "Transaksi In" and "Transaksi Out" give "Transaksi".
         var words = string.Join(' ', header
-            .Skip(span.Item1)
-            .Take(span.Item2 - span.Item1 + 1)
+            .Skip(span.First)
+            .Take(span.Last - span.First + 1)
             .Select(cell => cell.Text.Replace('\n', ' ')))
             .Split(' ', StringSplitOptions.RemoveEmptyEntries)
             .Where(word => !word.Equals("In", StringComparison.OrdinalIgnoreCase) && !word.Equals("Out", StringComparison.OrdinalIgnoreCase));
@@ -246,7 +246,7 @@ internal static class ExcelStructuredWorkbookWriter
         return includeSubheaders ? title + "\nIn Out" : title;
     }
 
-    private static ValueTuple<int, int>? FindTransactionColumns(IReadOnlyList<CellData> header)
+    private static (int First, int Last)? FindTransactionColumns(IReadOnlyList<CellData> header)
     {
         // Only adjacent column pairs are tested, and the first pair whose joined text has a
         // transaction word plus whole words "in" and "out" wins.
@@ -326,7 +326,7 @@ internal static class ExcelStructuredWorkbookWriter
         var midpoint = table.X + table.Width / 2;
         var left = SplitLabelValue(bottom.Where(word => word.X + word.Width / 2 < midpoint).ToArray());
         var right = SplitLabelValue(bottom.Where(word => word.X + word.Width / 2 >= midpoint).ToArray());
-        return new Metadata(topLeft, topCenter, topRight, left.Item1, left.Item2, right.Item1, right.Item2);
+        return new Metadata(topLeft, topCenter, topRight, left.Label, left.Value, right.Label, right.Value);
     }
 
     private static string ZoneText(IReadOnlyList<ExcelText> words, ExcelTable table, int zone)
@@ -339,7 +339,7 @@ internal static class ExcelStructuredWorkbookWriter
         return matching.Length == 0 ? string.Empty : JoinWords(matching);
     }
 
-    private static ValueTuple<string, string> SplitLabelValue(IReadOnlyList<ExcelText> words)
+    private static (string Label, string Value) SplitLabelValue(IReadOnlyList<ExcelText> words)
     {
         if (words.Count == 0) return (string.Empty, string.Empty);
         var ordered = words.OrderBy(word => word.X).ToArray();
@@ -494,15 +494,15 @@ internal static class ExcelStructuredWorkbookWriter
 
     private static void WriteStyles(WorkbookStylesPart part)
     {
-        var fonts = new Fonts(cx(10), cx(9.5), cx(15, true), cx(10, true), cx(9.5));
+        var fonts = new Fonts(CreateFont(10), CreateFont(9.5), CreateFont(15, true), CreateFont(10, true), CreateFont(9.5));
         // The first two fills are the none and gray125 entries that spreadsheet apps expect at
         // positions 0 and 1.
         var fills = new Fills(new Fill(new PatternFill { PatternType = PatternValues.None }), new Fill(new PatternFill { PatternType = PatternValues.Gray125 }), new Fill(new PatternFill(new ForegroundColor { Rgb = "FFF2F4F7" }, new BackgroundColor { Indexed = 64 }) { PatternType = PatternValues.Solid }));
-        var borders = new Borders(new Border(), new Border(cy<LeftBorder>(), cy<RightBorder>(), cy<TopBorder>(), cy<BottomBorder>(), new DiagonalBorder()));
+        var borders = new Borders(new Border(), new Border(CreateBorder<LeftBorder>(), CreateBorder<RightBorder>(), CreateBorder<TopBorder>(), CreateBorder<BottomBorder>(), new DiagonalBorder()));
         // These format indices are used throughout. 1 is wrapped left text, 2 is the large bold
         // centred title, 3 is the bold bordered header, 4 and 5 are bordered body cells, and 6 is
         // bold centred text without a border.
-        var formats = new CellFormats(new CellFormat(), cz(1, 0, 0, HorizontalAlignmentValues.Left, true), cz(2, 0, 0, HorizontalAlignmentValues.Center, true), cz(3, 0, 1, HorizontalAlignmentValues.Center, true), cz(4, 0, 1, HorizontalAlignmentValues.Left, true), cz(4, 0, 1, HorizontalAlignmentValues.Center, false), cz(3, 0, 0, HorizontalAlignmentValues.Center, true));
+        var formats = new CellFormats(new CellFormat(), CreateCellFormat(1, 0, 0, HorizontalAlignmentValues.Left, true), CreateCellFormat(2, 0, 0, HorizontalAlignmentValues.Center, true), CreateCellFormat(3, 0, 1, HorizontalAlignmentValues.Center, true), CreateCellFormat(4, 0, 1, HorizontalAlignmentValues.Left, true), CreateCellFormat(4, 0, 1, HorizontalAlignmentValues.Center, false), CreateCellFormat(3, 0, 0, HorizontalAlignmentValues.Center, true));
         // Each collection's Count must match its child total, or spreadsheet apps may report the
         // file as damaged.
         fonts.Count = (uint)fonts.ChildElements.Count;
@@ -515,19 +515,19 @@ internal static class ExcelStructuredWorkbookWriter
         part.Stylesheet.Save();
     }
 
-    internal static Font cx(double size, bool bold = false)
+    internal static Font CreateFont(double size, bool bold = false)
     {
         var font = new Font();
         if (bold) font.Append(new Bold());
         font.Append(new FontSize { Val = size }, new FontName { Val = "Arial" });
         return font;
     }
-    internal static T cy<T>() where T : BorderPropertiesType, new() => new() { Style = BorderStyleValues.Medium, Color = new Color { Rgb = "FF000000" } };
+    internal static T CreateBorder<T>() where T : BorderPropertiesType, new() => new() { Style = BorderStyleValues.Medium, Color = new Color { Rgb = "FF000000" } };
     /// <summary>
     /// Apply flags for fill and border are set only for non-default indices, so index 0 leaves that
     /// formatting unapplied.
     /// </summary>
-    internal static CellFormat cz(uint font, uint fill, uint border, HorizontalAlignmentValues horizontal, bool wrap) => new()
+    internal static CellFormat CreateCellFormat(uint font, uint fill, uint border, HorizontalAlignmentValues horizontal, bool wrap) => new()
     {
         FontId = font,
         FillId = fill,

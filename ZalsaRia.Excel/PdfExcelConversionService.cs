@@ -106,13 +106,13 @@ public sealed class PdfExcelConversionService
     {
         var box = word.BoundingBox; var font = word.FontName ?? word.Letters.FirstOrDefault()?.FontName ?? "Arial";
         var sizes = word.Letters.Where(letter => letter.PointSize > 0).Select(letter => letter.PointSize).Order().ToArray();
-        var capHeightSize = sizes.Length == 0 ? 0 : sizes[sizes.Length / 2];
+        var letterSize = sizes.Length == 0 ? 0 : sizes[sizes.Length / 2];
         // Box height maps to a font size in tiers: tall boxes are scaled down, small ones scaled
         // up a bit. A 20-point box gives 11.
         var lineHeightSize = box.Height > 18 ? box.Height * .55 : box.Height > 10 ? box.Height : box.Height * 1.12;
         // The median letter size is used unless it is implausibly large, above three times the box
         // estimate or 48, whichever is greater.
-        var fontSize = capHeightSize > 0 && capHeightSize <= Math.Max(lineHeightSize * 3, 48) ? capHeightSize : lineHeightSize;
+        var fontSize = letterSize > 0 && letterSize <= Math.Max(lineHeightSize * 3, 48) ? letterSize : lineHeightSize;
         var color = "000000";
         var letter = word.Letters.FirstOrDefault();
         static byte ToByte(double value) => (byte)Math.Clamp((int)Math.Round(value * 255), 0, 255);
@@ -131,9 +131,9 @@ public sealed class PdfExcelConversionService
     private static ExcelImage? FromPdfImage(IPdfImage image, double pageWidth, double pageHeight)
     {
         if (image.IsImageMask || !image.TryGetPng(out var bytes) || bytes.Length == 0) return null;
-        var b = image.Bounds; if (b.Width <= 1 || b.Height <= 1) return null;
-        return new ExcelImage(bytes, Math.Clamp(b.Left / pageWidth, 0, 1), Math.Clamp(1 - b.Top / pageHeight, 0, 1),
-            Math.Clamp(b.Width / pageWidth, 0, 1), Math.Clamp(b.Height / pageHeight, 0, 1), false);
+        var bounds = image.Bounds; if (bounds.Width <= 1 || bounds.Height <= 1) return null;
+        return new ExcelImage(bytes, Math.Clamp(bounds.Left / pageWidth, 0, 1), Math.Clamp(1 - bounds.Top / pageHeight, 0, 1),
+            Math.Clamp(bounds.Width / pageWidth, 0, 1), Math.Clamp(bounds.Height / pageHeight, 0, 1), false);
     }
 
     private static RenderedPage RemoveTextFromGraphics(RenderedPage rendered, IEnumerable<ExcelText> words)
@@ -376,8 +376,8 @@ public sealed class PdfExcelConversionService
         if (normalized.Contains("Times", StringComparison.OrdinalIgnoreCase) || normalized.Contains("Georgia", StringComparison.OrdinalIgnoreCase) || normalized.Contains("Garamond", StringComparison.OrdinalIgnoreCase)) return "Times New Roman";
         if (normalized.Contains("Courier", StringComparison.OrdinalIgnoreCase)) return "Courier New";
         if (normalized.Contains("Helvetica", StringComparison.OrdinalIgnoreCase) || normalized.Contains("Arial", StringComparison.OrdinalIgnoreCase)) return "Arial";
-        var comma = normalized.IndexOfAny(['-', ',']);
-        return comma > 0 ? normalized[..comma] : string.IsNullOrWhiteSpace(normalized) ? "Arial" : normalized;
+        var separator = normalized.IndexOfAny(['-', ',']);
+        return separator > 0 ? normalized[..separator] : string.IsNullOrWhiteSpace(normalized) ? "Arial" : normalized;
     }
 
     private static void ApplyEdits(List<ExcelText> words, IReadOnlyList<PdfTextEdit> edits)
@@ -388,8 +388,8 @@ public sealed class PdfExcelConversionService
             // out the replacement one line per row across the box's height.
             words.RemoveAll(word =>
             {
-                var cx = word.X + word.Width / 2; var cy = word.Y + word.Height / 2;
-                return cx >= edit.X - .004 && cx <= edit.X + edit.Width + .004 && cy >= edit.Y - .004 && cy <= edit.Y + edit.Height + .004;
+                var centerX = word.X + word.Width / 2; var centerY = word.Y + word.Height / 2;
+                return centerX >= edit.X - .004 && centerX <= edit.X + edit.Width + .004 && centerY >= edit.Y - .004 && centerY <= edit.Y + edit.Height + .004;
             });
             var lines = edit.ReplacementText.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
             var lineHeight = edit.Height / Math.Max(1, lines.Length);
