@@ -235,10 +235,10 @@ public sealed partial class PdfConversionService
         int bottom)
     {
         var samples = new List<(byte R, byte G, byte B, byte A)>();
-        for (var outer = 0; outer <= 12; outer++)
+        for (var step = 0; step <= 12; step++)
         {
-            var x = left + (right - left - 1) * outer / 12;
-            var y = top + (bottom - top - 1) * outer / 12;
+            var x = left + (right - left - 1) * step / 12;
+            var y = top + (bottom - top - 1) * step / 12;
             AddSample(x, top - 3);
             AddSample(x, bottom + 3);
             AddSample(left - 3, y);
@@ -265,13 +265,13 @@ public sealed partial class PdfConversionService
             return (255, 255, 255, 0);
         }
 
-        byte median(IEnumerable<byte> values)
+        byte Median(IEnumerable<byte> values)
         {
             var ordered = values.Order().ToArray();
             return ordered[ordered.Length / 2];
         }
 
-        byte upperQuartile(IEnumerable<byte> values)
+        byte UpperQuartile(IEnumerable<byte> values)
         {
             var ordered = values.Order().ToArray();
             return ordered[Math.Min(ordered.Length - 1, ordered.Length * 3 / 4)];
@@ -279,11 +279,11 @@ public sealed partial class PdfConversionService
 
         // The alpha is the median of the samples. Colour uses the upper quartile, which leans
         // toward the lighter background rather than dark strokes that cross the border.
-        var graphicAlpha = median(samples.Select(value => value.A));
+        var graphicAlpha = Median(samples.Select(value => value.A));
         var fill = (
-            R: upperQuartile(samples.Select(value => value.R)),
-            G: upperQuartile(samples.Select(value => value.G)),
-            B: upperQuartile(samples.Select(value => value.B)));
+            R: UpperQuartile(samples.Select(value => value.R)),
+            G: UpperQuartile(samples.Select(value => value.G)),
+            B: UpperQuartile(samples.Select(value => value.B)));
         // When the surroundings are mostly transparent, with a median alpha below 16, the fill is
         // opaque white.
         return graphicAlpha >= 16 ? (fill.R, fill.G, fill.B, graphicAlpha) : ((byte)255, (byte)255, (byte)255, (byte)255);
@@ -358,11 +358,11 @@ public sealed partial class PdfConversionService
         }
     }
 
-    internal static SolidFill CreatePhaseColorSolidFill() =>
+    internal static SolidFill CreatePlaceholderColorSolidFill() =>
         new(new SchemeColor { Val = SchemeColorValues.PhColor });
 
-    internal static Outline CreatePhaseColorOutline() => new(
-        CreatePhaseColorSolidFill(),
+    internal static Outline CreatePlaceholderColorOutline() => new(
+        CreatePlaceholderColorSolidFill(),
         new PresetDash { Val = PresetLineDashValues.Solid })
     {
         // A width of 12700 EMU is a 1 pt outline.
