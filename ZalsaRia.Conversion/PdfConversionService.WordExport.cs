@@ -22,9 +22,9 @@ public sealed partial class PdfConversionService
         for (var i = 0; i < pages.Count; i++)
         {
             var page = pages[i];
-            var backgroundRelationshipId = main.AddImagePart(ImagePartType.Png);
+            var backgroundPart = main.AddImagePart(ImagePartType.Png);
             using (var background = new MemoryStream(page.BackgroundPng))
-                backgroundRelationshipId.FeedData(background);
+                backgroundPart.FeedData(background);
 
             var widthEmu = PointsToEmu(page.Width);
             var heightEmu = PointsToEmu(page.Height);
@@ -40,7 +40,7 @@ public sealed partial class PdfConversionService
                             LineRule = LineSpacingRuleValues.Exact
                         }),
                     new Run(CreateWordBackground(
-                        main.GetIdOfPart(backgroundRelationshipId),
+                        main.GetIdOfPart(backgroundPart),
                         (uint)(i + 1),
                         widthEmu,
                         heightEmu)))
@@ -48,14 +48,14 @@ public sealed partial class PdfConversionService
 
             foreach (var image in page.Images)
             {
-                var imageRelationship = main.AddImagePart(ImagePartType.Png);
+                var imagePart = main.AddImagePart(ImagePartType.Png);
                 using (var imageStream = new MemoryStream(image.PngBytes))
-                    imageRelationship.FeedData(imageStream);
+                    imagePart.FeedData(imageStream);
                 // Shape ids for images are 10000 + page index * 1000 + the paragraph's current
                 // child count, so page index 2 with three children gives 12003; the count grows
                 // with each append, so ids stay distinct within the page.
                 pageParagraphs[0].Append(new Run(CreateWordImage(
-                    main.GetIdOfPart(imageRelationship),
+                    main.GetIdOfPart(imagePart),
                     (uint)(10000 + i * 1000 + pageParagraphs[0].ChildElements.Count),
                     image,
                     page)));
@@ -119,7 +119,7 @@ public sealed partial class PdfConversionService
                 page,
                 firstShapeId + 50000 + tableNumber));
         }
-        return new[]{paragraph};
+        return [paragraph];
     }
 
     private static Run CreateWordTableBox(

@@ -190,7 +190,7 @@ public sealed partial class PdfConversionService
                 paragraph.Append(
                     new SimpleField
                     {
-                        Instruction = $" PAGEREF HAlign_{paragraphBookmarkSuffix(cellLeft, cellTop, firstWordInRow)} \\p "
+                        Instruction = $" PAGEREF HAlign_{ParagraphBookmarkSuffix(cellLeft, cellTop, firstWordInRow)} \\p "
                     },
                     new Wordprocessing.Run(
                         CreateRunProperties(
@@ -230,7 +230,7 @@ public sealed partial class PdfConversionService
                         1);
                     paragraph.InsertAt(new SimpleField
                     {
-                        Instruction = $" PAGEREF HAlign_{paragraphBookmarkSuffix(cellLeft, cellTop, wordBeforeExactText)} \\p "
+                        Instruction = $" PAGEREF HAlign_{ParagraphBookmarkSuffix(cellLeft, cellTop, wordBeforeExactText)} \\p "
                     }, 1);
                 }
 
@@ -255,7 +255,7 @@ public sealed partial class PdfConversionService
                     });
                     paragraph.Append(new SimpleField
                     {
-                        Instruction = $" PAGEREF HAlign_{paragraphBookmarkSuffix(cellLeft, cellTop, wordAfterExactText)} \\p "
+                        Instruction = $" PAGEREF HAlign_{ParagraphBookmarkSuffix(cellLeft, cellTop, wordAfterExactText)} \\p "
                     });
                     previousRight = wordAfterExactText.XMax * page.Width - cellLeft;
                 }
@@ -269,10 +269,9 @@ public sealed partial class PdfConversionService
                         lastWord.IsSmallCaps,
                         lastWord.IsSuperscript,
                         lastWord.IsSubscript),
-                    new Text(PdfTextClean.Normalize(nbsp(row))) { Space = SpaceProcessingModeValues.Preserve }));
-                for (var wordIndex = 0; wordIndex < row.Count(); wordIndex++)
+                    new Text(PdfTextClean.Normalize(JoinWithNonBreakingSpaces(row))) { Space = SpaceProcessingModeValues.Preserve }));
+                foreach (var word in row.OrderBy(word => word.XMin))
                 {
-                    var word = row.OrderBy(word => word.XMin).ElementAt(wordIndex);
                     // The frame is anchored to the page, so its place is the word's own on the
                     // page, from the left and top edges. Frame sizes and places are in twips.
                     var wordLeft = word.XMin * page.Width;
@@ -355,24 +354,21 @@ public sealed partial class PdfConversionService
                 }
 
                 var fieldWordWidth = Math.Max(1, DocumentWordWidthPoints(word, page) + characterSpacing);
-                var forcedTabPosition = new Lazy<int>(() =>
-                {
-                    // The tab stop is the largest of three limits: the end of the previous text,
-                    // the width of this word (at least 1 point), and the word's offset in the cell
-                    // capped at the cell width.
-                    return Math.Max(
-                        PointsToTwips(previousRight),
-                        Math.Max(
-                            PointsToTwips(fieldWordWidth),
-                            Math.Min(
-                                PointsToTwips(cellWidth),
-                                PointsToTwips(word.XMin * page.Width - cellLeft))));
-                });
+                // The tab stop is the largest of three limits: the end of the previous text, the
+                // width of this word (at least 1 point), and the word's offset in the cell capped
+                // at the cell width.
+                var forcedTabPosition = Math.Max(
+                    PointsToTwips(previousRight),
+                    Math.Max(
+                        PointsToTwips(fieldWordWidth),
+                        Math.Min(
+                            PointsToTwips(cellWidth),
+                            PointsToTwips(word.XMin * page.Width - cellLeft))));
 
                 (paragraphProperties.Tabs ??= new Tabs()).Append(new TabStop
                 {
                     Val = TabStopValues.Left,
-                    Position = forcedTabPosition.Value,
+                    Position = forcedTabPosition,
                     Leader = showLeader ? TabStopLeaderCharValues.Dot : TabStopLeaderCharValues.None
                 });
                 // With a leader, the tab written above already leads to this stop.
@@ -436,10 +432,10 @@ public sealed partial class PdfConversionService
     /// The cell position and word id that name a word's PAGEREF target, as the flowing layout
     /// names them.
     /// </summary>
-    private static string paragraphBookmarkSuffix(double cellLeft, double cellTop, ConversionText word) => $"{cellLeft}_{cellTop}_{word.Id}";
+    private static string ParagraphBookmarkSuffix(double cellLeft, double cellTop, ConversionText word) => $"{cellLeft}_{cellTop}_{word.Id}";
 
     /// <summary>
     /// The row's words from left to right, joined by non-breaking spaces so the line does not wrap.
     /// </summary>
-    private static string nbsp(IEnumerable<ConversionText> words) => string.Join('\u00A0', words.OrderBy(word => word.XMin).Select(word => word.Text));
+    private static string JoinWithNonBreakingSpaces(IEnumerable<ConversionText> words) => string.Join('\u00A0', words.OrderBy(word => word.XMin).Select(word => word.Text));
 }

@@ -92,7 +92,7 @@ public sealed partial class PdfConversionService
         {
             Id = $"ZalsaRia_Text_{shapeId}",
             Style = style,
-            Filled = line.Words.Any(word => word.HasBackground),
+            Filled = line.Words.Any(word => word.KnockoutBackground),
             FillColor = "white",
             Stroked = false
         };
@@ -198,8 +198,8 @@ public sealed partial class PdfConversionService
         new(
             new PageSize
             {
-                Width = (UInt32Value)(uint)PointsToTwips(page.Width),
-                Height = (UInt32Value)(uint)PointsToTwips(page.Height)
+                Width = (uint)PointsToTwips(page.Width),
+                Height = (uint)PointsToTwips(page.Height)
             },
             new PageMargin
             {
