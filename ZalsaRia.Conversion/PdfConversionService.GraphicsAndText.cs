@@ -217,27 +217,27 @@ public sealed partial class PdfConversionService
     {
         // Clamping keeps at least one pixel in each direction, so a zero or negative size still
         // gives a 1x1 crop.
-        var left0 = Math.Clamp((int)Math.Floor(x * rendered.Width), 0, rendered.Width - 1);
-        var top0 = Math.Clamp((int)Math.Floor(y * rendered.Height), 0, rendered.Height - 1);
-        var right0 = Math.Clamp((int)Math.Ceiling((x + width) * rendered.Width), left0 + 1, rendered.Width);
-        var bottom = Math.Clamp((int)Math.Ceiling((y + height) * rendered.Height), top0 + 1, rendered.Height);
+        var boxLeft = Math.Clamp((int)Math.Floor(x * rendered.Width), 0, rendered.Width - 1);
+        var top = Math.Clamp((int)Math.Floor(y * rendered.Height), 0, rendered.Height - 1);
+        var boxRight = Math.Clamp((int)Math.Ceiling((x + width) * rendered.Width), boxLeft + 1, rendered.Width);
+        var bottom = Math.Clamp((int)Math.Ceiling((y + height) * rendered.Height), top + 1, rendered.Height);
 
         // Analyze non-white content in 16 px columns so the crop follows the
         // actual drawing rather than its frame.
         const int analysisBlock = 16;
         const double contentThreshold = 0.18;
-        var left = left0;
-        var right = right0;
-        var columnCount = Math.Max(1, (right0 - left0 + analysisBlock - 1) / analysisBlock);
+        var left = boxLeft;
+        var right = boxRight;
+        var columnCount = Math.Max(1, (boxRight - boxLeft + analysisBlock - 1) / analysisBlock);
         var complex = new bool[columnCount];
         for (var column = 0; column < columnCount; column++)
         {
-            var blockLeft = left0 + column * analysisBlock;
-            var blockRight = Math.Min(right0, blockLeft + analysisBlock);
+            var blockLeft = boxLeft + column * analysisBlock;
+            var blockRight = Math.Min(boxRight, blockLeft + analysisBlock);
             var sampled = 0;
             var content = 0;
             // Samples every fourth pixel; a channel below 242 counts the pixel as content.
-            for (var pixelY = top0; pixelY < bottom; pixelY += 4)
+            for (var pixelY = top; pixelY < bottom; pixelY += 4)
             {
                 for (var pixelX = blockLeft; pixelX < blockRight; pixelX += 4)
                 {
@@ -281,18 +281,18 @@ public sealed partial class PdfConversionService
         {
             // One column of margin is added on each side, kept inside the original rectangle. If
             // no column has content the full width is used.
-            left = Math.Max(left0, left0 + (firstColumn - 1) * analysisBlock);
-            right = Math.Min(right0, left0 + (lastColumn + 2) * analysisBlock);
+            left = Math.Max(boxLeft, boxLeft + (firstColumn - 1) * analysisBlock);
+            right = Math.Min(boxRight, boxLeft + (lastColumn + 2) * analysisBlock);
         }
 
         var cropWidth = right - left;
-        var cropHeight = bottom - top0;
+        var cropHeight = bottom - top;
         var pixels = new byte[cropWidth * cropHeight * 4];
         for (var row = 0; row < cropHeight; row++)
         {
             Buffer.BlockCopy(
                 rendered.Pixels,
-                (top0 + row) * rendered.Stride + left * 4,
+                (top + row) * rendered.Stride + left * 4,
                 pixels,
                 row * cropWidth * 4,
                 cropWidth * 4);
@@ -301,7 +301,7 @@ public sealed partial class PdfConversionService
             PngEncoder.Encode(new RenderedPage(
                 pixels, cropWidth, cropHeight, cropWidth * 4), 0),
             (double)left / rendered.Width,
-            (double)top0 / rendered.Height,
+            (double)top / rendered.Height,
             (double)cropWidth / rendered.Width,
             (double)cropHeight / rendered.Height,
             false);

@@ -339,7 +339,7 @@ public sealed partial class PdfConversionService
         // Thin tall boxes are vertical rules. Segments at the same x are grouped, and a group is
         // kept only if its total length reaches 12% of the page height.
         var verticalLines = GetTextColumns(paths.Where(value => value.Width <= 1.5 && value.Height >= 10).Select(value => (value.Left, value.Height)))
-            .Where(group => group.Item2 >= page.Height * .12).Select(group => group.Item1).Order().ToArray();
+            .Where(group => group.Density >= page.Height * .12).Select(group => group.Center).Order().ToArray();
         // A grid needs three vertical rules spanning at least a quarter of the page width.
         if (verticalLines.Length < 3 || verticalLines[^1] - verticalLines[0] < page.Width * .25)
         {
@@ -351,8 +351,8 @@ public sealed partial class PdfConversionService
         // cover 65% of the table width.
         var horizontalLines = GetTextColumns(paths.Where(value => value.Height <= 1.5 && value.Width >= 20 && value.Right >= tableLeft - 2 && value.Left <= tableRight + 2)
                 .Select(value => (value.Bottom, Math.Min(value.Right, tableRight) - Math.Max(value.Left, tableLeft))))
-            .Where(group => group.Item2 >= (tableRight - tableLeft) * .65)
-            .Select(group => group.Item1).OrderDescending().ToArray();
+            .Where(group => group.Density >= (tableRight - tableLeft) * .65)
+            .Select(group => group.Center).OrderDescending().ToArray();
         if (horizontalLines.Length < 3)
         {
             return null;

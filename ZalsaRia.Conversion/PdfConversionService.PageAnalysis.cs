@@ -125,7 +125,7 @@ public sealed partial class PdfConversionService
                         var secondaryResults = _ocr.RecognizeAsync(PngEncoder.Encode(clearedRender))
                             .GetAwaiter().GetResult();
                         // ocrWords collects both passes unmerged. It feeds text erasure and
-                        // control removal, where duplicates only widen the erased area, while the
+                        // background removal, where duplicates only widen the erased area, while the
                         // merged set drives the visible text.
                         ocrWords.AddRange(secondaryResults.Select(
                             word => CreateOcrConversionText(word, page.Width, page.Height)));
@@ -225,8 +225,7 @@ public sealed partial class PdfConversionService
 
                 var extractedImages = page.GetImages()
                     .Select(image => CreateConversionImage(image, page.Width, page.Height))
-                    .Where(static image => image is not null)
-                    .Cast<ConversionImage>()
+                    .OfType<ConversionImage>()
                     .Where(image => !usedOcr || image.Width * image.Height < 0.80)
                     .Where(image => edits is null || !edits.Any(edit =>
                         RectanglesOverlap(image.X, image.Y, image.Width, image.Height,
@@ -254,8 +253,7 @@ public sealed partial class PdfConversionService
                         // the overlap test.
                         var tableRow = detectedTables
                             .Select(table => GetLargeGraphicRow(table, page.Height))
-                            .Cast<ConversionRegion>()
-                            .Where(region => region is not null)
+                            .OfType<ConversionRegion>()
                             .FirstOrDefault(region => RectanglesOverlap(
                                 image.X, image.Y, image.Width, image.Height,
                                 region.X, region.Y, region.Width, region.Height));
@@ -329,8 +327,7 @@ public sealed partial class PdfConversionService
                 var graphicHeaderRows = usedOcr
                     ? detectedTables
                         .Select(table => GetLargeGraphicRow(table, page.Height))
-                        .Cast<ConversionRegion>()
-                        .Where(region => region is not null)
+                        .OfType<ConversionRegion>()
                         .Select(region => new ConversionRegion(
                             Math.Max(0, region.X - 0.04),
                             Math.Max(0, region.Y - 0.02),
@@ -345,8 +342,8 @@ public sealed partial class PdfConversionService
                 // Everything that may show as glyphs in the render is removed from the background:
                 // raw OCR boxes and final words, or the original PDF words. Edit rectangles are
                 // included so the replaced original text is erased too.
-                var usedTextForControls = usedOcr ? ocrWords.Concat(allVisibleWords) : pdfWords;
-                var controlEditVisualGlyphs = (edits ?? Array.Empty<PdfTextEdit>())
+                var erasedText = usedOcr ? ocrWords.Concat(allVisibleWords) : pdfWords;
+                var editRegions = (edits ?? Array.Empty<PdfTextEdit>())
                     .Select(edit => new ConversionText(
                         edit.ReplacementText,
                         edit.X,
@@ -359,18 +356,18 @@ public sealed partial class PdfConversionService
                         edit.Italic,
                         "000000",
                         false));
-                var controlTextForRemoval = usedTextForControls.Concat(controlEditVisualGlyphs);
+                var regionsToErase = erasedText.Concat(editRegions);
                 // Only text-carrier images up to 35% of the page join the removal set, so a
                 // full-page carrier image does not wipe the whole background.
-                var imagesForControlRemoval = sourceImages.Concat(
+                var imagesToErase = sourceImages.Concat(
                     textCarrierImages.Where(static image =>
                         image.Width * image.Height <= 0.35));
 
                 var backgroundResult = RemoveTextFromBackground(
                     backgroundRender,
                     visibleWords,
-                    controlTextForRemoval,
-                    imagesForControlRemoval,
+                    regionsToErase,
+                    imagesToErase,
                     graphicRegions,
                     preservedGraphicRegions,
                     target == ConversionTarget.PowerPoint ? tables : [],

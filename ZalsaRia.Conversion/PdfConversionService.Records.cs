@@ -43,7 +43,6 @@ public sealed partial class PdfConversionService
         string ColorHex,
         bool KnockoutBackground)
     {
-        public bool HasBackground => KnockoutBackground;
         public double XMin => X;
         public double XMax => X + Width;
         public double YMin => Y;
