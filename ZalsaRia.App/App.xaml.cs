@@ -294,17 +294,17 @@ public partial class App : Application
         }
     }
 
-    private static void MigrateLegacySettings(string legacyDirectory, string appDataDirectory)
+    private static void MigrateLegacySettings(string legacyDirectory, string settingsDirectory)
     {
         try
         {
             var legacySettings = Path.Combine(legacyDirectory, "settings.json");
-            var salSettings = Path.Combine(appDataDirectory, "settings.json");
+            var settings = Path.Combine(settingsDirectory, "settings.json");
             // Existing settings are never overwritten, and copy failures only log a warning so
             // startup continues with fresh settings.
-            if (!File.Exists(salSettings) && File.Exists(legacySettings))
+            if (!File.Exists(settings) && File.Exists(legacySettings))
             {
-                File.Copy(legacySettings, salSettings);
+                File.Copy(legacySettings, settings);
             }
         }
         catch (Exception ex)

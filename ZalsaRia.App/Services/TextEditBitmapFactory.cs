@@ -44,7 +44,7 @@ public static class TextEditBitmapFactory
     }
 
     private static void DrawLines(
-        DrawingContext drawing,
+        DrawingContext context,
         string text,
         string fontFamily,
         double fontSize,
@@ -61,7 +61,7 @@ public static class TextEditBitmapFactory
         }
         // Box height is split evenly among all lines, including blank ones. Three lines in a
         // 90-pixel box get 30 pixels each.
-        double lineH = box.Height / lines.Length;
+        double lineHeight = box.Height / lines.Length;
         var typeface = new Typeface(
             new FontFamily(fontFamily),
             italic ? FontStyles.Italic : FontStyles.Normal,
@@ -97,10 +97,10 @@ public static class TextEditBitmapFactory
             };
             // Each line is centered vertically in its slot, or top-aligned when it is taller than
             // the slot.
-            double y = i * lineH + Math.Max(0, (lineH - formatted.Height) / 2);
-            drawing.PushTransform(new MatrixTransform(1, 0, 0, 1, x, y));
-            drawing.DrawText(formatted, new MediaPoint(0, 0));
-            drawing.Pop();
+            double y = i * lineHeight + Math.Max(0, (lineHeight - formatted.Height) / 2);
+            context.PushTransform(new MatrixTransform(1, 0, 0, 1, x, y));
+            context.DrawText(formatted, new MediaPoint(0, 0));
+            context.Pop();
         }
     }
 }
