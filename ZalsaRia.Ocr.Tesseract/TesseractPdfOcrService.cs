@@ -39,7 +39,7 @@ public sealed class TesseractPdfOcrService : IPdfOcrService
 
         // Models are rehashed on every call, before the engine loads them, so a file replaced
         // after construction is still caught.
-        EnsureLanguageDataExists();
+        EnsureLanguageDataIsTrusted();
 
         using var engine = new Engine(_dataPath, _languages, EngineMode.LstmOnly);
         using var image = TesseractOCR.Pix.Image.LoadFromMemory(pngBytes);
@@ -81,7 +81,7 @@ public sealed class TesseractPdfOcrService : IPdfOcrService
         return Task.FromResult<IReadOnlyList<OcrWord>>(words);
     }
 
-    private void EnsureLanguageDataExists()
+    private void EnsureLanguageDataIsTrusted()
     {
         // Language codes are split on '+' exactly as the engine receives them, so "ind+eng" checks
         // both files; empty segments and surrounding spaces are dropped.
