@@ -283,13 +283,13 @@ public sealed partial class PdfConversionService
                     }
                 }
 
-                var knockGraphicColorsFromBackground =
+                var wordRebuildsTableGrid =
                     target == ConversionTarget.Word && preserveAbsoluteTextPositions;
                 // Table lines are removed from the background only for OCR pages or Word
                 // absolute-position tables, since the writer rebuilds those grids. The wider
                 // thickness of 6 is used for the Word case.
-                var backgroundRender = (usedOcr || knockGraphicColorsFromBackground) && tables.Count > 0
-                    ? RemoveRasterTableLines(rendered, tables, halfThickness: knockGraphicColorsFromBackground ? 6 : 4)
+                var backgroundRender = (usedOcr || wordRebuildsTableGrid) && tables.Count > 0
+                    ? RemoveRasterTableLines(rendered, tables, halfThickness: wordRebuildsTableGrid ? 6 : 4)
                     : rendered;
                 var graphicRegions = CreateGraphicRegions(
                         page.Paths, page.Width, page.Height,

@@ -297,8 +297,8 @@ public sealed partial class PdfConversionService
             // Median row height, taking the upper middle element for an even count. A row more
             // than three times the median marks the grid as holding large embedded content.
             double typicalRowHeight = rowHeights.Order().ElementAt(rowHeights.Count / 2);
-            var singleRasterTable = rowHeights.Max() > typicalRowHeight * 3;
-            if (normalizeOcrText && singleRasterTable)
+            var hasOversizedRow = rowHeights.Max() > typicalRowHeight * 3;
+            if (normalizeOcrText && hasOversizedRow)
             {
                 // Rows more than twice the median have their OCR text cleared, and the table is
                 // flagged as not text-normalised.
@@ -320,7 +320,7 @@ public sealed partial class PdfConversionService
                 vertical.Zip(vertical.Skip(1), (start, end) => (end - start) / rendered.Width * pageWidth).ToArray(),
                 rowHeights,
                 cells,
-                normalizeOcrText && !singleRasterTable,
+                normalizeOcrText && !hasOversizedRow,
                 true,
                 false));
         }
